@@ -124,12 +124,13 @@ namespace Server.Shell
 
             try
             {
-                Console.WriteLine("ManicTime Server " + SystemInfo.Current.ApplicationVersionString + " started.");
+                ConsoleWriter.Info("ManicTime Server " + SystemInfo.Current.ApplicationVersionString + " started.");
 
                 StorageConfigurationStartupService.DefaultProviderName = "SQLite";
                 ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
 
                 _serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments, _runtimeContext).Configure();
+                _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
                 _webHost = _serviceProvider.GetRequiredService<IWebHost>();
                 _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
 
@@ -148,6 +149,9 @@ namespace Server.Shell
             }
         }
 
+        public string Start(CancellationToken cancellationToken) =>
+            Initialize<Startup>(_runtimeContext.StartupArguments, Array.Empty<Assembly>(), !cancellationToken.IsCancellationRequested);
+
         public void Shutdown()
         {
             ApplicationLog.WriteInfo(new ApplicationStopLogEntry());
@@ -157,7 +161,7 @@ namespace Server.Shell
         {
             if (!Directory.Exists(path))
             {
-                Console.WriteLine("Creating directory: {0}", path);
+                ConsoleWriter.Info("Creating directory: " + path);
                 Directory.CreateDirectory(path);
             }
         }

@@ -1,0 +1,47 @@
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Runtime;
+using Oblatix.ManicTime.Shared.StartupServices;
+
+namespace Oblatix.ManicTime.Server;
+
+public static class AutofacConfiguratorFactory
+{
+    public static AutofacConfigurator Create(GlobalAppSettings appSettings, ServerStartupArguments startupArguments, ServerRuntimeContext runtimeContext) =>
+        new(appSettings, startupArguments, runtimeContext);
+}
+
+/// <summary>
+/// Builds the one container of the program.
+/// </summary>
+public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArguments startupArguments, ServerRuntimeContext runtimeContext)
+{
+    public IServiceProvider Configure()
+    {
+        var builder = new ContainerBuilder();
+        IContainer container = null;
+        builder.Register(_ => container).As<IContainer>().ExternallyOwned();
+
+        builder.RegisterInstance(appSettings);
+        builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+        builder.RegisterInstance(startupArguments);
+        builder.RegisterInstance(runtimeContext);
+        builder.RegisterInstance(TimeProvider.System);
+        builder.Register(_ => LoggerFactory.Create(a => a.AddProvider(ApplicationLog.Writer))).As<ILoggerFactory>().SingleInstance();
+        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
+
+        builder.Register(_ => StorageConfigurationStartupService.OpenDatabase(appSettings.GetSnapshot())).SingleInstance();
+        builder.RegisterType<StartupServiceController>().SingleInstance();
+        builder.RegisterType<KestrelWebHost>().As<IWebHost>().SingleInstance();
+
+        // Startup services, started in this order.
+        builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
+
+        container = builder.Build();
+        return new AutofacServiceProvider(container);
+    }
+}

@@ -1,0 +1,143 @@
+using Newtonsoft.Json.Linq;
+
+namespace Oblatix.ManicTime.Shared.AppSettings;
+
+public record SettingsScope(string Type, string Id)
+{
+    public static readonly SettingsScope Global = new("Global", null);
+}
+
+/// <summary>
+/// Where the stored settings scopes are read from and written to.
+/// </summary>
+public interface IDynamicSettingsSource
+{
+    IReadOnlyDictionary<SettingsScope, DynamicSettings> LoadScopes();
+
+    Task SaveScopeAsync(SettingsScope scope, DynamicSettings settings, CancellationToken cancellationToken);
+}
+
+/// <summary>
+/// A read-only view of the settings.
+/// </summary>
+public interface IGlobalAppSettingsSnapshot
+{
+    JToken GetValue(string key);
+}
+
+internal class GlobalAppSettingsSnapshot(IReadOnlyList<DynamicSettings> layers) : IGlobalAppSettingsSnapshot
+{
+    public JToken GetValue(string key) => layers.Select(a => a.Get(key)).FirstOrDefault(a => a != null);
+}
+
+/// <summary>
+/// The settings of the server: the defaults of Settings.json beside the binary, over them the
+/// global scope, over that the scope of the current user context; every scope is stored.
+/// </summary>
+public class GlobalAppSettings(DynamicSettings defaults)
+{
+    private readonly SemaphoreSlim _updateLock = new(1, 1);
+    private readonly List<Action<IGlobalAppSettingsSnapshot>> _subscribers = new();
+    private IDynamicSettingsSource _source;
+    private Dictionary<SettingsScope, DynamicSettings> _scopes = new();
+
+    public static DynamicSettings LoadDefaults() =>
+        new(JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Settings.json"))));
+
+    /// <summary>
+    /// The scope of the current user context, set by the user context.
+    /// </summary>
+    public static Func<SettingsScope> GetContextScope { get; set; } = () => null;
+
+    public void AttachSource(IDynamicSettingsSource source)
+    {
+        _scopes = new Dictionary<SettingsScope, DynamicSettings>(source.LoadScopes());
+        _source = source;
+    }
+
+    public IGlobalAppSettingsSnapshot GetSnapshot() => GetSnapshot(null, true);
+
+    /// <summary>
+    /// selectScopes picks the scope sets to read from the loaded sources (all when null);
+    /// includeContextScope puts the current user context's scope over the global one.
+    /// </summary>
+    public IGlobalAppSettingsSnapshot GetSnapshot(
+        Func<(IDynamicSettingsSource, IReadOnlyDictionary<SettingsScope, DynamicSettings>)[], IReadOnlyDictionary<SettingsScope, DynamicSettings>[]> selectScopes,
+        bool includeContextScope)
+    {
+        IReadOnlyDictionary<SettingsScope, DynamicSettings> scopes = _scopes;
+        var sets = selectScopes?.Invoke(new[] { (_source, scopes) }) ?? new[] { scopes };
+        var contextScope = includeContextScope ? GetContextScope() : null;
+        var order = contextScope == null ? new[] { SettingsScope.Global } : new[] { contextScope, SettingsScope.Global };
+        var layers = order.SelectMany(scope => sets.Select(set => set.GetValueOrDefault(scope))).Where(a => a != null).Append(defaults);
+        return new GlobalAppSettingsSnapshot(layers.ToArray());
+    }
+
+    public Task<GlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync(CancellationToken cancellationToken = default) =>
+        GetUpdaterAsync(new[] { SettingsScope.Global }, cancellationToken);
+
+    /// <summary>
+    /// An updater of the current user context's scope, or of the global scope outside one.
+    /// </summary>
+    public Task<GlobalAppSettingsUpdater> GetUpdaterAsync(CancellationToken cancellationToken = default) =>
+        GetUpdaterAsync(new[] { GetContextScope() ?? SettingsScope.Global }, cancellationToken);
+
+    public async Task<GlobalAppSettingsUpdater> GetUpdaterAsync(SettingsScope[] scopes, CancellationToken cancellationToken = default)
+    {
+        var scope = scopes.Single();
+        await _updateLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        var settings = _scopes.TryGetValue(scope, out var stored) ? stored.Clone() : new DynamicSettings();
+        return new GlobalAppSettingsUpdater(this, scope, settings, () => _updateLock.Release());
+    }
+
+    internal async Task CommitAsync(SettingsScope scope, DynamicSettings settings, CancellationToken cancellationToken)
+    {
+        if (_source != null)
+            await _source.SaveScopeAsync(scope, settings, cancellationToken).ConfigureAwait(false);
+        _scopes = new Dictionary<SettingsScope, DynamicSettings>(_scopes) { [scope] = settings.Clone() };
+
+        Action<IGlobalAppSettingsSnapshot>[] subscribers;
+        lock (_subscribers)
+            subscribers = _subscribers.ToArray();
+        foreach (var subscriber in subscribers)
+            subscriber(GetSnapshot(null, false));
+    }
+
+    public IDisposable Subscribe(Action<IGlobalAppSettingsSnapshot> onChanged)
+    {
+        lock (_subscribers)
+            _subscribers.Add(onChanged);
+        return new Unsubscriber(() =>
+        {
+            lock (_subscribers)
+                _subscribers.Remove(onChanged);
+        });
+    }
+
+    private sealed class Unsubscriber(Action dispose) : IDisposable
+    {
+        public void Dispose() => dispose();
+    }
+}
+
+/// <summary>
+/// Edits one stored scope; its reads see that scope alone. Nothing is stored until CommitAsync, and
+/// Dispose lets the next updater in.
+/// </summary>
+public class GlobalAppSettingsUpdater(GlobalAppSettings owner, SettingsScope scope, DynamicSettings settings, Action release)
+    : IGlobalAppSettingsSnapshot, IDisposable
+{
+    private Action _release = release;
+
+    public JToken GetValue(string key) => settings.Get(key);
+
+    public void Set(string key, object value) => settings.Set(key, value == null ? JValue.CreateNull() : JToken.FromObject(value));
+
+    public void Delete(string key) => settings.Delete(key);
+
+    public string[] GetAllRootKeys() => settings.Root.Properties().Select(a => a.Name).ToArray();
+
+    public Task CommitAsync(CancellationToken cancellationToken = default) => owner.CommitAsync(scope, settings, cancellationToken);
+
+    public void Dispose() => Interlocked.Exchange(ref _release, null)?.Invoke();
+}
