@@ -142,6 +142,10 @@ internal class ConfigEntry {
         }
     }
 
+    public virtual void Load(string path) {
+        this.LoadXml(System.IO.File.ReadAllText(path));
+    }
+
     public virtual void LoadXml(string profile) {
         System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(profile, System.Xml.XmlNodeType.Document, null);
         // DTDs are rejected, so a profile containing a DOCTYPE fails to load instead of being

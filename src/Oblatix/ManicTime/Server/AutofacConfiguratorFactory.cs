@@ -37,6 +37,9 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.Register(_ => StorageConfigurationStartupService.OpenDatabase(appSettings.GetSnapshot())).SingleInstance();
         builder.RegisterType<StartupServiceController>().SingleInstance();
         builder.RegisterType<KestrelWebHost>().As<IWebHost>().SingleInstance();
+        builder.RegisterModule<LicensingModule>();
+        builder.RegisterType<LicenseResolver>().SingleInstance();
+        builder.RegisterType<LicenseWriter>().SingleInstance();
 
         // Startup services, started in this order.
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
