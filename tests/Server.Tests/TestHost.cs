@@ -1,6 +1,10 @@
 using Autofac;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Shared.Security;
+using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Runtime;
@@ -52,6 +56,30 @@ public sealed class TestHost : IDisposable
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>
+    /// Stores a user of the server's own accounts as the user service leaves an unlocked one, with
+    /// a role granting it the operations given.
+    /// </summary>
+    public async Task<ServerUser> AddUserAsync(string username, string password, params Operation[] operations)
+    {
+        var user = await Get<IUserDatabase>().SaveAsync(
+            ServerUser.CreateNew("ManicTime", username, username, username)
+                .Unlock(Get<PasswordHasher>().HashPassword(password), TripleDesKeyring.EncryptString("token-" + username), TripleDesKeyring.EncryptString("cookie")),
+            CancellationToken.None);
+        await Get<ServerRoleDatabase>().SaveAsync(new ServerRole(user.UserId, "Role of " + username, new[] { user.UserId }, operations), CancellationToken.None);
+        return user;
+    }
+
+    /// <summary>
+    /// Runs the code in the user's context, as a request of that user does.
+    /// </summary>
+    public async Task<T> AsUserAsync<T>(ServerUser user, Func<Task<T>> action)
+    {
+        var token = await Get<ServerRoleDatabase>().GetAuthorizationTokenAsync(user.UserId, CancellationToken.None);
+        using (Get<IUserContextScopeFactory>().Create(new UserContext(user, token, SettingsScopes.User(user.UserId))))
+            return await action();
+    }
 
     public void Dispose()
     {

@@ -1,6 +1,7 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
@@ -37,6 +38,7 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.Register(_ => StorageConfigurationStartupService.OpenDatabase(appSettings.GetSnapshot())).SingleInstance();
         builder.RegisterType<StartupServiceController>().SingleInstance();
         builder.RegisterType<KestrelWebHost>().As<IWebHost>().SingleInstance();
+        builder.RegisterModule<ManicTimeAuthenticationModule>();
         builder.RegisterModule<LicensingModule>();
         builder.RegisterType<LicenseResolver>().SingleInstance();
         builder.RegisterType<LicenseWriter>().SingleInstance();

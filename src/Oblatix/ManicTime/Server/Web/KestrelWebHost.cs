@@ -34,7 +34,8 @@ public class KestrelWebHost(ILifetimeScope lifetimeScope, GlobalAppSettings appS
             .ConfigureServices(services => services.AddMvcCore().ConfigureApplicationPartManager(manager =>
             {
                 foreach (var assembly in additionalControllerAssemblies.Prepend(typeof(KestrelWebHost).Assembly))
-                    manager.ApplicationParts.Add(new AssemblyPart(assembly));
+                    if (!manager.ApplicationParts.OfType<AssemblyPart>().Any(a => a.Assembly == assembly))
+                        manager.ApplicationParts.Add(new AssemblyPart(assembly));
             }))
             .ConfigureWebHost(web => web
                 .UseKestrel()

@@ -1,10 +1,16 @@
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
 public record SettingsScope(string Type, string Id)
 {
     public static readonly SettingsScope Global = new("Global", null);
+}
+
+public static class SettingsScopes
+{
+    public static SettingsScope User(int userId) => new("User", userId.ToString());
 }
 
 /// <summary>
@@ -44,11 +50,6 @@ public class GlobalAppSettings(DynamicSettings defaults)
     public static DynamicSettings LoadDefaults() =>
         new(JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Settings.json"))));
 
-    /// <summary>
-    /// The scope of the current user context, set by the user context.
-    /// </summary>
-    public static Func<SettingsScope> GetContextScope { get; set; } = () => null;
-
     public void AttachSource(IDynamicSettingsSource source)
     {
         _scopes = new Dictionary<SettingsScope, DynamicSettings>(source.LoadScopes());
@@ -67,7 +68,7 @@ public class GlobalAppSettings(DynamicSettings defaults)
     {
         IReadOnlyDictionary<SettingsScope, DynamicSettings> scopes = _scopes;
         var sets = selectScopes?.Invoke(new[] { (_source, scopes) }) ?? new[] { scopes };
-        var contextScope = includeContextScope ? GetContextScope() : null;
+        var contextScope = includeContextScope ? UserContext.Current?.SettingsScope : null;
         var order = contextScope == null ? new[] { SettingsScope.Global } : new[] { contextScope, SettingsScope.Global };
         var layers = order.SelectMany(scope => sets.Select(set => set.GetValueOrDefault(scope))).Where(a => a != null).Append(defaults);
         return new GlobalAppSettingsSnapshot(layers.ToArray());
@@ -80,7 +81,7 @@ public class GlobalAppSettings(DynamicSettings defaults)
     /// An updater of the current user context's scope, or of the global scope outside one.
     /// </summary>
     public Task<GlobalAppSettingsUpdater> GetUpdaterAsync(CancellationToken cancellationToken = default) =>
-        GetUpdaterAsync(new[] { GetContextScope() ?? SettingsScope.Global }, cancellationToken);
+        GetUpdaterAsync(new[] { UserContext.Current?.SettingsScope ?? SettingsScope.Global }, cancellationToken);
 
     public async Task<GlobalAppSettingsUpdater> GetUpdaterAsync(SettingsScope[] scopes, CancellationToken cancellationToken = default)
     {

@@ -20,5 +20,7 @@ public static class GlobalAppSettingsSnapshotExtensions
     /// </summary>
     public static string AuthenticationType(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("authenticationType");
 
+    public static bool MultitenancyEnabled(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<bool>("multitenancyEnabled");
+
     public static string Url(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("url");
 }

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.Http;
+
+public static class MediaTypes
+{
+    public const string ApplicationJson = "application/json";
+}
