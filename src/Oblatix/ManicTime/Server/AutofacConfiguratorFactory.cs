@@ -2,11 +2,21 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.ActiveDirectory;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.ProductivityAndCategories;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Runtime;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -26,6 +36,7 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         var builder = new ContainerBuilder();
         IContainer container = null;
         builder.Register(_ => container).As<IContainer>().ExternallyOwned();
+        builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>().ExternallyOwned();
 
         builder.RegisterInstance(appSettings);
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
@@ -42,6 +53,18 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterModule<LicensingModule>();
         builder.RegisterType<LicenseResolver>().SingleInstance();
         builder.RegisterType<LicenseWriter>().SingleInstance();
+
+        builder.RegisterType<UserService>().AsSelf().As<IUserService>().SingleInstance();
+        builder.RegisterType<LeaveService>().SingleInstance();
+        builder.RegisterType<LeaveTypeDatabase>().SingleInstance();
+        builder.RegisterType<AnnualLeaveDatabase>().SingleInstance();
+        builder.RegisterType<NotificationService>().SingleInstance();
+        builder.RegisterType<TagCombinationListDatabase>().SingleInstance();
+        builder.RegisterType<AssignmentUpdaterFactory>().SingleInstance();
+        builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+        builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+        builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        builder.RegisterActiveDirectory();
 
         // Startup services, started in this order.
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();

@@ -2,11 +2,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.ProductivityAndCategories;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared.Timelines;
@@ -28,7 +26,7 @@ namespace Oblatix.ManicTime.Server.Users
                 .GetSnapshot()
                 .AuthenticationType();
 
-            var isUserCountBelowLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken)
+            var isUserCountBelowLimit = await HasAvailableUserSlotAsync(cancellationToken)
                 .ConfigureAwait(false);
 
             var usersOperationBuilder = new UsersAllowedOperationsBuilder(
@@ -37,7 +35,7 @@ namespace Oblatix.ManicTime.Server.Users
                     currentUserId,
                     isUserCountBelowLimit));
 
-            var allowedOperations = usersOperationBuilder.GetAllowedOperations(user);
+            var allowedOperations = usersOperationBuilder.Build(user);
 
             return allowedOperations.Contains(serverUserOperation);
         }
@@ -102,9 +100,9 @@ namespace Oblatix.ManicTime.Server.Users
 
             var newPassword = TripleDesKeyring.EncryptString(usr.LockSecret);
 
-            var canAddNewUser = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+            var canAddNewUser = await HasAvailableUserSlotAsync(cancellationToken).ConfigureAwait(false);
 
-            var newUser = ServerUser.CreateNew("ManicTime", usr.UserKey, usr.Username, usr.DisplayName, password: newPassword);
+            var newUser = ServerUser.CreateNew("ManicTime", usr.UserKey, usr.Username, usr.DisplayName, lockSecret: newPassword);
 
             //Archive user if license limit has been reached.
             if (!canAddNewUser)

@@ -58,7 +58,7 @@ namespace Oblatix.ManicTime.Server.Users
                 var deletedUser = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
 
                 // References are cleared only after the deleted state has been saved.
-                await RemoveAllUserReferencesAsync(deletedUser, cancellationToken).ConfigureAwait(false);
+                await RemoveAllUserReferences(deletedUser, cancellationToken).ConfigureAwait(false);
             }
         }
 

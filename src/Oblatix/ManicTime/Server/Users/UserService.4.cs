@@ -16,7 +16,7 @@ public partial class UserService : IUserService
 
         // Evaluated once for the whole batch, so every user is judged against the same license
         // state.
-        var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken)
+        var isUserCountBelowLicenseLimit = await HasAvailableUserSlotAsync(cancellationToken)
             .ConfigureAwait(false);
 
         var usersOperationBuilder = new UsersAllowedOperationsBuilder(
@@ -78,7 +78,7 @@ public partial class UserService : IUserService
 
                 // The license count is checked before the save, so the user that reaches the limit
                 // is still created, but archived instead of active.
-                bool isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+                bool isUserCountBelowLicenseLimit = await HasAvailableUserSlotAsync(cancellationToken).ConfigureAwait(false);
                 if (!isUserCountBelowLicenseLimit)
                 {
                     // If there are no free user slots, set the user as archived.

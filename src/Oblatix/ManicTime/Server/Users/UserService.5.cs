@@ -6,7 +6,7 @@ public partial class UserService : IUserService
 {
     public async Task<bool> HasAvailableUserSlotAsync(CancellationToken cancellationToken = default)
     {
-        var userLicense = _licenseReader.Read();
+        var userLicense = _licenseReader.GetLicense();
         var users = await _userDatabase.GetAsync(Oblatix.ManicTime.Shared.Users.UserDatabaseQuery.All with
         {
             IncludeArchived = false
@@ -26,7 +26,7 @@ public partial class UserService : IUserService
         var deletedUsers = users.Where(x => x.Deleted);
         foreach (var deletedUser in deletedUsers)
         {
-            await RemoveAllUserReferencesAsync(deletedUser, cancellationToken).ConfigureAwait(false);
+            await RemoveAllUserReferences(deletedUser, cancellationToken).ConfigureAwait(false);
         }
     }
 

@@ -2,9 +2,7 @@ using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Settings.Database;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
@@ -74,7 +72,7 @@ public partial class UserService : IUserService
       }
 
       // Remove user from custom work times
-      await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+      await DeleteCustomWorkTimeAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 
       // Remove user from screenshots
       await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);

@@ -31,7 +31,7 @@ namespace Oblatix.ManicTime.Server.Users
                 foreach ((string username, ServerUser[] users) in sameUsernames)
                 {
                     bool isWindowsAuth = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows";
-                    ServerUser? windowsUser = isWindowsAuth ? _windowsUserFinder.Find(username) : null;
+                    WindowsUser? windowsUser = isWindowsAuth ? _windowsUserFinder.Find(username) : null;
 
                     ServerUser activeUser = windowsUser != null
                                             ? users.SingleOrDefault(a => a.UserKey == windowsUser.UserKey) ?? users[0]

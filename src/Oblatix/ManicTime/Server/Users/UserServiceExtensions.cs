@@ -17,7 +17,7 @@ namespace Oblatix.ManicTime.Server.Users
 			int currentUserId,
 			CancellationToken cancellationToken = default)
 		{
-			var singleResult = await userService.GetAllowedOperationsAsync(new[] { user }, currentUserId, cancellationToken).ConfigureAwait(false);
+			var singleResult = await userService.GetAllOperations(currentUserId, new[] { user }, cancellationToken).ConfigureAwait(false);
 			// Single() throws unless the batch returns exactly one entry for the one user passed.
 			return singleResult.Single().Value;
 		}

@@ -1,0 +1,18 @@
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Screenshots;
+
+namespace Oblatix.ManicTime.Server.Screenshots;
+
+public class ScreenshotsDiagnosticsService(GlobalAppSettings appSettings)
+{
+    /// <summary>
+    /// Removes the user's folder from the local-disk screenshot store.
+    /// </summary>
+    public Task DeleteScreenshotsForUserAsync(string userId, CancellationToken cancellationToken)
+    {
+        var userDir = Path.Combine(ScreenshotStorageConfigurationService.GetLocalDiskDir(appSettings.GetSnapshot()), userId);
+        if (Directory.Exists(userDir))
+            Directory.Delete(userDir, true);
+        return Task.CompletedTask;
+    }
+}
