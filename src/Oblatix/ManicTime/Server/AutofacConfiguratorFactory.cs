@@ -8,11 +8,13 @@ using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.ProductivityAndCategories;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Runtime;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Timelines;
@@ -65,6 +67,12 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
         builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
         builder.RegisterActiveDirectory();
+        builder.RegisterType<DocumentDbApiKeyGenerator>().SingleInstance();
+        builder.RegisterType<CloudWebCatApiKeyProvider>().SingleInstance();
+        builder.RegisterType<HashedWebCatApiKeyProvider>().SingleInstance();
+        builder.Register<IWebCatApiKeyProvider>(c => c.Resolve<IMultitenancySettings>().Enabled
+            ? c.Resolve<CloudWebCatApiKeyProvider>()
+            : c.Resolve<HashedWebCatApiKeyProvider>()).SingleInstance();
 
         // Startup services, started in this order.
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();

@@ -1,4 +1,6 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
@@ -132,7 +134,12 @@ public class GlobalAppSettingsUpdater(GlobalAppSettings owner, SettingsScope sco
 
     public JToken GetValue(string key) => settings.Get(key);
 
-    public void Set(string key, object value) => settings.Set(key, value == null ? JValue.CreateNull() : JToken.FromObject(value));
+    private static readonly JsonSerializer s_serializer = JsonSerializer.Create(new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() });
+
+    /// <summary>
+    /// Sets the value, its properties named in camelCase as the keys are.
+    /// </summary>
+    public void Set(string key, object value) => settings.Set(key, value == null ? JValue.CreateNull() : JToken.FromObject(value, s_serializer));
 
     public void Delete(string key) => settings.Delete(key);
 

@@ -57,6 +57,19 @@ public class DocumentDatabase : IDynamicSettingsSource
     }
 
     /// <summary>
+    /// The path and update time of each document whose path fits the pattern, a path prefix ending
+    /// in "*".
+    /// </summary>
+    public async IAsyncEnumerable<DocumentMetadata> GetMetadataAsync(string searchPattern, DocumentQuery query)
+    {
+        using var connection = Open();
+        using var reader = await Command(connection, "SELECT Path, UpdatedUtcTime FROM Documents WHERE substr(Path, 1, length(@prefix)) = @prefix ORDER BY Path",
+            ("@prefix", searchPattern.TrimEnd('*'))).ExecuteReaderAsync().ConfigureAwait(false);
+        while (await reader.ReadAsync().ConfigureAwait(false))
+            yield return new DocumentMetadata(reader.GetString(0), DateTime.SpecifyKind(reader.GetDateTime(1), DateTimeKind.Utc));
+    }
+
+    /// <summary>
     /// The next id of a collection, counted in the document "Ids/{collection}"; an id is never
     /// handed out twice.
     /// </summary>
@@ -94,4 +107,14 @@ public class DocumentDatabase : IDynamicSettingsSource
             command.Parameters.AddWithValue(name, value);
         return command;
     }
+}
+
+public record DocumentMetadata(string Path, DateTime UpdatedUtcTime);
+
+/// <summary>
+/// Which documents a read takes; All takes every document.
+/// </summary>
+public record DocumentQuery
+{
+    public static DocumentQuery All { get; } = new();
 }
