@@ -9,10 +9,16 @@ public class AsyncLockWithKey(bool ignoreCase)
 {
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _locks = new(ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
 
-    public async Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken)
+    public Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken) => LockAsync(key, Timeout.InfiniteTimeSpan, cancellationToken);
+
+    /// <summary>
+    /// Waits for the key's lock at most the timeout given, then throws a TimeoutException.
+    /// </summary>
+    public async Task<IDisposable> LockAsync(string key, TimeSpan timeout, CancellationToken cancellationToken)
     {
         var semaphore = _locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
-        await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
+        if (!await semaphore.WaitAsync(timeout, cancellationToken).ConfigureAwait(false))
+            throw new TimeoutException($"The lock of {key} was not free within {timeout}.");
         return new Releaser(semaphore);
     }
 

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared;
+
+/// <summary>
+/// An operation that cannot be carried out as asked.
+/// </summary>
+public class OperationValidationException(string message) : Exception(message);
