@@ -8,6 +8,7 @@ using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.ProductivityAndCategories;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Screenshots;
@@ -72,6 +73,7 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
         builder.RegisterActiveDirectory();
         builder.RegisterModule<MyTimelinesModule>();
+        builder.RegisterPrimaryTeams();
         builder.RegisterType<ServerTagTimelineService>().SingleInstance();
         builder.RegisterType<TagImportService>().SingleInstance();
         builder.RegisterType<TimelineLockService>().SingleInstance();
@@ -84,6 +86,7 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
 
         // Startup services, started in this order.
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
 
         container = builder.Build();
         return new AutofacServiceProvider(container);

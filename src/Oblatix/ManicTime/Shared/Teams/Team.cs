@@ -1,3 +1,4 @@
+using System.Reactive.Subjects;
 using Oblatix.ManicTime.Shared.DocumentDb;
 
 namespace Oblatix.ManicTime.Shared.Teams;
@@ -12,11 +13,17 @@ public record Team(int Id, string Name, TeamMember[] Members)
     public Team RemoveMember(int userId) => this with { Members = Members.Where(a => a.UserId != userId).ToArray() };
 }
 
+public record TeamSaved(Team Team);
+
 /// <summary>
-/// The teams as documents "Teams/{id}".
+/// The teams as documents "Teams/{id}"; each saved team is told to the subscribers.
 /// </summary>
-public class TeamDatabase(DocumentDatabase documentDatabase)
+public class TeamDatabase(DocumentDatabase documentDatabase) : IObservable<TeamSaved>
 {
+    private readonly Subject<TeamSaved> _saved = new();
+
+    public IDisposable Subscribe(IObserver<TeamSaved> observer) => _saved.Subscribe(observer);
+
     public async Task<Team[]> GetAllAsync(CancellationToken cancellationToken) =>
         (await documentDatabase.GetAllAsync<Team>("Teams/", cancellationToken).ConfigureAwait(false)).OrderBy(a => a.Id).ToArray();
 
@@ -25,6 +32,7 @@ public class TeamDatabase(DocumentDatabase documentDatabase)
         if (team.Id == 0)
             team = team with { Id = await documentDatabase.NextIdAsync("Teams", cancellationToken).ConfigureAwait(false) };
         await documentDatabase.SaveAsync("Teams/" + team.Id, team, cancellationToken).ConfigureAwait(false);
+        _saved.OnNext(new TeamSaved(team));
         return team;
     }
 }

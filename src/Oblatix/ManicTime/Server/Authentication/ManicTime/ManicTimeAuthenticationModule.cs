@@ -26,7 +26,7 @@ public class ManicTimeAuthenticationModule : Module
         builder.RegisterType<PasswordHasher>().SingleInstance();
         builder.RegisterType<TokenGenerator>().SingleInstance();
         builder.RegisterType<ServerRoleDatabase>().SingleInstance();
-        builder.RegisterType<TeamDatabase>().SingleInstance();
+        builder.RegisterType<TeamDatabase>().AsSelf().As<IObservable<TeamSaved>>().SingleInstance();
         builder.RegisterType<TeamMembersChecker>().SingleInstance();
         builder.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFactory>().SingleInstance();
         builder.RegisterType<UserAccessor>().As<IUserAccessor>().SingleInstance();
