@@ -35,11 +35,10 @@ internal class DataProtectionKeyRepository : IXmlRepository
             return Array.Empty<XElement>();
         }
 
-        // Files are stored as ".keyring.bin" and the "*.keyring" pattern has no wildcard after it,
-        // so matching rests on how the file system treats the three-letter extension. Unreadable
-        // files come back as null and are dropped.
+        // Files are stored as ".keyring.bin", the pattern that is listed. Unreadable files come back
+        // as null and are dropped.
         return dataDir
-            .EnumerateFileSystemInfos("*.keyring", SearchOption.TopDirectoryOnly)
+            .EnumerateFileSystemInfos("*.keyring.bin", SearchOption.TopDirectoryOnly)
             .Select(ReadKeyRing)
             .Where(x => x != null)
             .Cast<XElement>()

@@ -74,6 +74,7 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterActiveDirectory();
         builder.RegisterModule<MyTimelinesModule>();
         builder.RegisterPrimaryTeams();
+        builder.RegisterType<DataProtectionKeyRepository>().SingleInstance();
         builder.RegisterType<ServerTagTimelineService>().SingleInstance();
         builder.RegisterType<TagImportService>().SingleInstance();
         builder.RegisterType<TimelineLockService>().SingleInstance();

@@ -1,12 +1,17 @@
+using Autofac;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
+using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Web;
 
-public class Startup
+public class Startup(IContainer container, GlobalAppSettings appSettings)
 {
     /// <summary>
     /// Where a client signs in with user name and password for its token.
@@ -21,16 +26,25 @@ public class Startup
         services.AddAuthentication(ServerAuthenticationSchemes.OAuth)
             .AddScheme<RopcgAuthenticationOptions, RopcgAuthenticationHandler>(ServerAuthenticationSchemes.OAuth, null);
         services.AddAuthorization();
+        services.AddContainerKeyRepository(container);
+        services.AddApplicationInsightsTelemetry(options => options.EnableAdaptiveSampling = false);
+        services.AddSingleton(Options.Create(appSettings.GetSnapshot().Get<AppInsightsSamplingSettings>("appInsights.sampling") ?? new AppInsightsSamplingSettings()));
     }
 
     public void Configure(IApplicationBuilder app)
     {
         app.UseMiddleware<RopcgResponseMiddleware>();
         app.UseMiddleware<RopcgMiddleware>();
+        app.ConfigureAppInsights();
         app.UseRouting();
         app.UseAuthentication();
+        app.UseUiRequestsAuthentication();
         app.UseMiddleware<UserContextMiddleware>();
         app.UseAuthorization();
-        app.UseEndpoints(endpoints => endpoints.MapControllers());
+        app.UseEndpoints(endpoints =>
+        {
+            endpoints.MapControllers();
+            endpoints.MapUiRequests();
+        });
     }
 }
