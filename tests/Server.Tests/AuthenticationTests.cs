@@ -33,9 +33,7 @@ public class AuthenticationTests
         using var host = new TestHost();
         host.StartContainer();
         await host.AddUserAsync("alice", "secret", Operation.ManageUsers);
-        var controller = host.CreateController();
-        var url = controller.Start(CancellationToken.None);
-        try
+        await host.RunServerAsync(async url =>
         {
             using var client = new HttpClient();
             var (status, body) = await PostTokenAsync(client, url, ("grant_type", "password"), ("username", "Alice"), ("password", "secret"));
@@ -52,11 +50,7 @@ public class AuthenticationTests
 
             await SendAsync(client, HttpMethod.Post, url + "/ui-api/license", token, "{\"licenseType\":\"license\",\"licenseName\":\"Acme\",\"licenseKey\":\"23456-789AB\"}");
             Assert.Equal(HttpStatusCode.NoContent, (await SendAsync(client, HttpMethod.Get, url + "/ui-api/license", token)).Status);
-        }
-        finally
-        {
-            controller.Stop("test");
-        }
+        });
     }
 
     [Fact]
@@ -69,9 +63,7 @@ public class AuthenticationTests
         var locked = await host.AddUserAsync("carol", "secret");
         await host.Get<Oblatix.ManicTime.Shared.Users.IUserDatabase>().SaveAsync(locked.Lock("x"), CancellationToken.None);
         await host.Get<LicenseWriter>().SaveAsync(LicenseKey.Empty, CancellationToken.None);
-        var controller = host.CreateController();
-        var url = controller.Start(CancellationToken.None);
-        try
+        await host.RunServerAsync(async url =>
         {
             using var client = new HttpClient();
             foreach (var (username, password) in new[] { ("alice", "wrong"), ("nobody", "secret"), ("carol", "secret") })
@@ -94,11 +86,7 @@ public class AuthenticationTests
 
             await SendAsync(client, HttpMethod.Post, url + "/ui-api/license", "token-alice", "{\"licenseType\":\"other\"}");
             Assert.Equal("trial", (string)JObject.Parse((await SendAsync(client, HttpMethod.Get, url + "/ui-api/license", "token-alice")).Body)["licenseType"]);
-        }
-        finally
-        {
-            controller.Stop("test");
-        }
+        });
     }
 
     private static async Task<(HttpStatusCode, string)> ErrorOf(Task<(HttpStatusCode Status, string Body)> call)

@@ -71,20 +71,14 @@ public class HostPartsTests
         using var host = new TestHost();
         host.StartContainer();
         await host.AddUserAsync("ann", "pw");
-        var controller = host.CreateController();
-        var url = controller.Start(CancellationToken.None);
-        try
+        await host.RunServerAsync(async url =>
         {
             using var client = new HttpClient();
             Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync(url + "/ui-api/requests/anything", null)).StatusCode);
             var request = new HttpRequestMessage(HttpMethod.Post, url + "/ui-api/requests/anything");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", "token-ann");
             Assert.Equal(HttpStatusCode.NotFound, (await client.SendAsync(request)).StatusCode);
-        }
-        finally
-        {
-            controller.Stop("test");
-        }
+        });
         Assert.DoesNotContain("Sampling enabled:", File.ReadAllText(host.FileLoggerWriter.FilePath));
 
         using (var updater = await host.Settings.GetUpdaterForGlobalScopeAsync())

@@ -29,21 +29,6 @@ public class SettingsPagesTests
         return (response.StatusCode, await response.Content.ReadAsStringAsync(), response);
     }
 
-    private static async Task<string> StartAsync(TestHost host, Func<string, Task> calls)
-    {
-        var controller = host.CreateController();
-        var url = controller.Start(CancellationToken.None);
-        try
-        {
-            await calls(url);
-        }
-        finally
-        {
-            controller.Stop("test");
-        }
-        return url;
-    }
-
     [Fact]
     public async Task ScreenshotSettingsAreShownSavedAndTurnedOff()
     {
@@ -52,7 +37,7 @@ public class SettingsPagesTests
         await host.AddUserAsync("admin", "pw", Operation.EditScreenshots);
         await host.AddUserAsync("user", "pw");
 
-        await StartAsync(host, async url =>
+        await host.RunServerAsync(async url =>
         {
             var page = url + "/ui-api/screenshotsSettings";
             Assert.Equal(JObject.Parse("{\"enabled\":false,\"dir\":null,\"keepDays\":null}"), JObject.Parse((await CallAsync(page, "token-admin")).Body));
@@ -79,7 +64,7 @@ public class SettingsPagesTests
         await host.Get<Oblatix.ManicTime.Shared.Users.IUserDatabase>().SaveAsync(locked.Lock("x"), CancellationToken.None);
         await SetGlobalAsync(host, "deployment", new DeploymentFileDto { Server = new ClientSettingsServerDto { Password = TripleDesKeyring.EncryptString("client") } });
 
-        await StartAsync(host, async url =>
+        await host.RunServerAsync(async url =>
         {
             var page = url + "/ui-api/setup";
             var shown = JObject.Parse((await CallAsync(page, "token-admin")).Body);

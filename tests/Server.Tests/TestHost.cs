@@ -46,6 +46,23 @@ public sealed class TestHost : IDisposable
     public WebHostController CreateController() => new(Settings, FileLoggerWriter, () => RuntimeContext.AppTime, RuntimeContext);
 
     /// <summary>
+    /// Starts the server on this data folder, makes the calls against its URL and stops it.
+    /// </summary>
+    public async Task RunServerAsync(Func<string, Task> calls)
+    {
+        var controller = CreateController();
+        var url = controller.Start(CancellationToken.None);
+        try
+        {
+            await calls(url);
+        }
+        finally
+        {
+            controller.Stop("test");
+        }
+    }
+
+    /// <summary>
     /// The program's container with its startup services started, without the web host.
     /// </summary>
     public IServiceProvider StartContainer()

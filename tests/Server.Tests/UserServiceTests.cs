@@ -39,9 +39,7 @@ public class UserServiceTests
         Assert.NotNull((await users.UnlockUserAsync(Secrets("ann@example.com", "new", lockSecret: "lock"), None)).Token);
         Assert.True((await users.CreateUserAsync(Invite("ben@example.com"), None)).Archived);
 
-        var controller = host.CreateController();
-        var url = controller.Start(None);
-        try
+        await host.RunServerAsync(async url =>
         {
             using var client = new HttpClient();
             var response = await client.PostAsync(url + "/api/token", new FormUrlEncodedContent(new Dictionary<string, string>
@@ -50,11 +48,7 @@ public class UserServiceTests
             }));
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains("token-new", await response.Content.ReadAsStringAsync());
-        }
-        finally
-        {
-            controller.Stop("test");
-        }
+        });
 
         var locked = await users.LockUserAsync(Secrets("ann@example.com", null, lockSecret: "again"), None);
         Assert.Equal("again", TripleDesKeyring.DecryptString(locked.LockSecret));
