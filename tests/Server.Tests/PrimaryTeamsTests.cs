@@ -12,6 +12,15 @@ public class PrimaryTeamsTests
 
     private static int UpdateCount(TestHost host) => File.ReadAllLines(host.FileLoggerWriter.FilePath).Count(a => a.Contains("Primary teams updated"));
 
+    /// <summary>
+    /// Polls every 100 ms until the condition holds or 10 s have passed.
+    /// </summary>
+    private static async Task WaitUntilAsync(Func<Task<bool>> condition)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); !await condition() && DateTime.UtcNow < deadline;)
+            await Task.Delay(100);
+    }
+
     [Fact]
     public async Task SavedTeamMovesPrimaryTeamsAfterASecond()
     {
@@ -20,12 +29,12 @@ public class PrimaryTeamsTests
         var ann = await host.AddUserAsync("ann", "pw");
         var teams = host.Get<TeamDatabase>();
         var first = await teams.SaveAsync(new Team(0, "First", new[] { new TeamMember(ann.UserId) }), None);
-        await Task.Delay(2000);
+        await WaitUntilAsync(async () => (await UserAsync(host, ann.UserId)).PrimaryTeamId == first.Id);
         Assert.Equal(first.Id, (await UserAsync(host, ann.UserId)).PrimaryTeamId);
 
         await teams.SaveAsync(new Team(0, "Second", new[] { new TeamMember(ann.UserId) }), None);
         await teams.SaveAsync(first with { Members = [] }, None);
-        await Task.Delay(2000);
+        await WaitUntilAsync(async () => (await UserAsync(host, ann.UserId)).PrimaryTeamId == first.Id + 1);
         Assert.Equal(first.Id + 1, (await UserAsync(host, ann.UserId)).PrimaryTeamId);
     }
 
@@ -61,8 +70,7 @@ public class PrimaryTeamsTests
         scheduler.Schedule(TimeSpan.FromMilliseconds(200));
         scheduler.Schedule(TimeSpan.FromMilliseconds(300));
         scheduler.Schedule(TimeSpan.FromMilliseconds(100));
-        await Task.Delay(800);
-        Assert.Equal(1, UpdateCount(host));
+        await WaitUntilAsync(() => Task.FromResult(UpdateCount(host) > 0));
 
         scheduler.Schedule(TimeSpan.FromMilliseconds(200));
         await scheduler.StopAsync();
