@@ -33,13 +33,21 @@ internal static class LicenseDataProviderExtensions
 /// The data of a validated key: whether it has expired, its expiry date, its seat count and the
 /// hash of the key.
 /// </summary>
-internal class SearchCriteria(bool isEnabled, DateOnly? startDate, int? pageCount, string title)
+internal class SearchCriteria
 {
     /// <summary>
     /// True when the key has expired.
     /// </summary>
-    public bool IsEnabled { get; } = isEnabled;
-    public DateOnly? StartDate { get; } = startDate;
-    public int? PageCount { get; } = pageCount;
-    public string Title { get; } = title;
+    public bool IsEnabled { get; }
+    public DateOnly? StartDate { get; }
+    public int? PageCount { get; }
+    public string Title { get; }
+
+    public SearchCriteria(bool isEnabled, DateOnly? startDate, int? pageCount, string title)
+    {
+        IsEnabled = isEnabled;
+        StartDate = startDate;
+        PageCount = pageCount;
+        Title = title;
+    }
 }

@@ -33,32 +33,48 @@ internal record LicenseStatus(bool IsExpired);
 /// <summary>
 /// Keeps the license in the global settings.
 /// </summary>
-internal class LicenseWriter(GlobalAppSettings appSettings)
+internal class LicenseWriter
 {
     internal const string SettingsKey = "license";
 
+    private readonly GlobalAppSettings _appSettings;
+
+    public LicenseWriter(GlobalAppSettings appSettings)
+    {
+        _appSettings = appSettings;
+    }
+
     public async Task SaveAsync(LicenseKey licenseKey, CancellationToken cancellationToken)
     {
-        using var updater = await appSettings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(false);
+        using var updater = await _appSettings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(false);
         updater.Set(SettingsKey, licenseKey);
         await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 }
 
-internal class LicenseResolver(GlobalAppSettings appSettings, LicenseDataProvider licenseDataProvider)
+internal class LicenseResolver
 {
+    private readonly GlobalAppSettings _appSettings;
+    private readonly LicenseDataProvider _licenseDataProvider;
+
+    public LicenseResolver(GlobalAppSettings appSettings, LicenseDataProvider licenseDataProvider)
+    {
+        _appSettings = appSettings;
+        _licenseDataProvider = licenseDataProvider;
+    }
+
     /// <summary>
     /// The trial, a saved key that validates, or null.
     /// </summary>
     public LicenseInfo GetLicense()
     {
-        var licenseKey = appSettings.GetSnapshot(null, false).Get<LicenseKey>(LicenseWriter.SettingsKey);
+        var licenseKey = _appSettings.GetSnapshot(null, false).Get<LicenseKey>(LicenseWriter.SettingsKey);
         if (licenseKey == null)
             return null;
         if (licenseKey.Kind == LicenseKind.Trial)
             return new LicenseInfo(licenseKey, new SearchCriteria(false, null, null, null));
 
-        var data = licenseDataProvider.GetValidatedKeyData(licenseKey.Name, licenseKey.Code);
+        var data = _licenseDataProvider.GetValidatedKeyData(licenseKey.Name, licenseKey.Code);
         return data == null ? null : new LicenseInfo(licenseKey, data);
     }
 }

@@ -36,8 +36,19 @@ public static class AutofacConfiguratorFactory
 /// <summary>
 /// Builds the one container of the program.
 /// </summary>
-public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArguments startupArguments, ServerRuntimeContext runtimeContext)
+public class AutofacConfigurator
 {
+    private readonly GlobalAppSettings _appSettings;
+    private readonly ServerStartupArguments _startupArguments;
+    private readonly ServerRuntimeContext _runtimeContext;
+
+    public AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArguments startupArguments, ServerRuntimeContext runtimeContext)
+    {
+        _appSettings = appSettings;
+        _startupArguments = startupArguments;
+        _runtimeContext = runtimeContext;
+    }
+
     public IServiceProvider Configure()
     {
         var builder = new ContainerBuilder();
@@ -45,15 +56,15 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.Register(_ => container).As<IContainer>().ExternallyOwned();
         builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>().ExternallyOwned();
 
-        builder.RegisterInstance(appSettings);
+        builder.RegisterInstance(_appSettings);
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
-        builder.RegisterInstance(startupArguments);
-        builder.RegisterInstance(runtimeContext);
+        builder.RegisterInstance(_startupArguments);
+        builder.RegisterInstance(_runtimeContext);
         builder.RegisterInstance(TimeProvider.System);
         builder.Register(_ => LoggerFactory.Create(a => a.AddProvider(ApplicationLog.Writer))).As<ILoggerFactory>().SingleInstance();
         builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
 
-        builder.Register(_ => StorageConfigurationStartupService.OpenDatabase(appSettings.GetSnapshot())).SingleInstance();
+        builder.Register(_ => StorageConfigurationStartupService.OpenDatabase(_appSettings.GetSnapshot())).SingleInstance();
         builder.RegisterType<StartupServiceController>().SingleInstance();
         builder.RegisterType<KestrelWebHost>().As<IWebHost>().SingleInstance();
         builder.RegisterModule<ManicTimeAuthenticationModule>();

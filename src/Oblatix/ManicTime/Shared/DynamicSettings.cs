@@ -6,9 +6,14 @@ namespace Oblatix.ManicTime.Shared;
 /// One layer of settings: a JSON object whose values are found by dotted keys
 /// ("automaticCategoryAssignment.apiKey").
 /// </summary>
-public class DynamicSettings(JObject root = null)
+public class DynamicSettings
 {
-    public JObject Root { get; } = root ?? new JObject();
+    public DynamicSettings(JObject root = null)
+    {
+        Root = root ?? new JObject();
+    }
+
+    public JObject Root { get; }
 
     public JToken Get(string key)
     {

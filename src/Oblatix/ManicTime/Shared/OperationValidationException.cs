@@ -3,4 +3,9 @@ namespace Oblatix.ManicTime.Shared;
 /// <summary>
 /// An operation that cannot be carried out as asked.
 /// </summary>
-public class OperationValidationException(string message) : Exception(message);
+public class OperationValidationException : Exception
+{
+    public OperationValidationException(string message) : base(message)
+    {
+    }
+}

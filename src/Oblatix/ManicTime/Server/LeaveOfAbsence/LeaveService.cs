@@ -4,8 +4,12 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence;
 
 public record Leave(int Id, int UserId) : IDocument;
 
-public class LeaveService(DocumentDatabase documentDatabase) : DocumentCollection<Leave>(documentDatabase, "Leaves")
+public class LeaveService : DocumentCollection<Leave>
 {
+    public LeaveService(DocumentDatabase documentDatabase) : base(documentDatabase, "Leaves")
+    {
+    }
+
     public Task DeleteAllForUserAsync(int userId, CancellationToken cancellationToken) => DeleteWhereAsync(a => a.UserId == userId, cancellationToken);
 }
 
@@ -14,7 +18,11 @@ public record LeaveType(int Id) : IDocument;
 /// <summary>
 /// The leave types of the tenant; this server has one tenant.
 /// </summary>
-public class LeaveTypeDatabase(DocumentDatabase documentDatabase) : DocumentCollection<LeaveType>(documentDatabase, "LeaveTypes")
+public class LeaveTypeDatabase : DocumentCollection<LeaveType>
 {
+    public LeaveTypeDatabase(DocumentDatabase documentDatabase) : base(documentDatabase, "LeaveTypes")
+    {
+    }
+
     public Task DeleteAllForTenantAsync(CancellationToken cancellationToken) => DeleteWhereAsync(_ => true, cancellationToken);
 }

@@ -12,11 +12,20 @@ public interface IUris
     string Token();
 }
 
-public class Uris(IHttpContextAccessor httpContextAccessor, IOptions<RopcgOptions> ropcgOptions) : IUris
+public class Uris : IUris
 {
+    private readonly IHttpContextAccessor _httpContextAccessor;
+    private readonly IOptions<RopcgOptions> _ropcgOptions;
+
+    public Uris(IHttpContextAccessor httpContextAccessor, IOptions<RopcgOptions> ropcgOptions)
+    {
+        _httpContextAccessor = httpContextAccessor;
+        _ropcgOptions = ropcgOptions;
+    }
+
     public string Token()
     {
-        var request = httpContextAccessor.HttpContext!.Request;
-        return $"{request.Scheme}://{request.Host}{request.PathBase}{ropcgOptions.Value.TokenPath}";
+        var request = _httpContextAccessor.HttpContext!.Request;
+        return $"{request.Scheme}://{request.Host}{request.PathBase}{_ropcgOptions.Value.TokenPath}";
     }
 }

@@ -9,13 +9,26 @@ namespace Oblatix.ManicTime.Server.PrimaryTeams
     /// Keeps each user's primary team in line with team membership: a user whose primary team is
     /// missing or can no longer be its primary team gets the first team that can be, or none.
     /// </summary>
-    public class PrimaryTeamUpdater(IUserDatabase userDatabase, TeamDatabase teamDatabase, UserService userService, ILogger<PrimaryTeamUpdater> logger)
+    public class PrimaryTeamUpdater
     {
+        private readonly IUserDatabase _userDatabase;
+        private readonly TeamDatabase _teamDatabase;
+        private readonly UserService _userService;
+        private readonly ILogger<PrimaryTeamUpdater> _logger;
+
+        public PrimaryTeamUpdater(IUserDatabase userDatabase, TeamDatabase teamDatabase, UserService userService, ILogger<PrimaryTeamUpdater> logger)
+        {
+            _userDatabase = userDatabase;
+            _teamDatabase = teamDatabase;
+            _userService = userService;
+            _logger = logger;
+        }
+
         public async Task UpdateAsync(CancellationToken cancellationToken)
         {
-            var teams = await teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+            var teams = await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
             var changed = 0;
-            foreach (var user in await userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false))
+            foreach (var user in await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false))
             {
                 if (teams.FirstOrDefault(a => a.Id == user.PrimaryTeamId)?.CanBePrimaryTeamForUser(user.UserId) == true)
                     continue;
@@ -23,11 +36,11 @@ namespace Oblatix.ManicTime.Server.PrimaryTeams
                 var primaryTeamId = teams.FirstOrDefault(a => a.CanBePrimaryTeamForUser(user.UserId))?.Id;
                 if (primaryTeamId != user.PrimaryTeamId)
                 {
-                    await userService.SetPrimaryTeamAsync(user.UserId, primaryTeamId, cancellationToken).ConfigureAwait(false);
+                    await _userService.SetPrimaryTeamAsync(user.UserId, primaryTeamId, cancellationToken).ConfigureAwait(false);
                     changed++;
                 }
             }
-            logger.LogInformation("Primary teams updated, {count} users changed", changed);
+            _logger.LogInformation("Primary teams updated, {count} users changed", changed);
         }
     }
 
@@ -35,13 +48,21 @@ namespace Oblatix.ManicTime.Server.PrimaryTeams
     /// Runs the update once the delay has passed. A schedule while an update waits is covered by it
     /// (the earlier time is kept), and updates never run side by side.
     /// </summary>
-    public class PrimaryTeamUpdaterScheduler(PrimaryTeamUpdater primaryTeamUpdater, ILogger<PrimaryTeamUpdaterScheduler> logger)
+    public class PrimaryTeamUpdaterScheduler
     {
+        private readonly PrimaryTeamUpdater _primaryTeamUpdater;
+        private readonly ILogger<PrimaryTeamUpdaterScheduler> _logger;
         private readonly object _syncRoot = new();
         private Timer _timer;
         private DateTime? _pendingDue;
         private Task _running = Task.CompletedTask;
         private bool _stopped;
+
+        public PrimaryTeamUpdaterScheduler(PrimaryTeamUpdater primaryTeamUpdater, ILogger<PrimaryTeamUpdaterScheduler> logger)
+        {
+            _primaryTeamUpdater = primaryTeamUpdater;
+            _logger = logger;
+        }
 
         public void Schedule(TimeSpan delay)
         {
@@ -88,11 +109,11 @@ namespace Oblatix.ManicTime.Server.PrimaryTeams
             await previous.ConfigureAwait(false);
             try
             {
-                await primaryTeamUpdater.UpdateAsync(CancellationToken.None).ConfigureAwait(false);
+                await _primaryTeamUpdater.UpdateAsync(CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception e)
             {
-                logger.LogError(e, "Primary team update failed");
+                _logger.LogError(e, "Primary team update failed");
             }
         }
     }

@@ -7,8 +7,12 @@ namespace Oblatix.ManicTime.Server.ProductivityAndCategories;
 /// </summary>
 public record Assignment(int Id, int UserRef) : IDocument;
 
-public class AssignmentUpdaterFactory(DocumentDatabase documentDatabase) : DocumentCollection<Assignment>(documentDatabase, "Assignments")
+public class AssignmentUpdaterFactory : DocumentCollection<Assignment>
 {
+    public AssignmentUpdaterFactory(DocumentDatabase documentDatabase) : base(documentDatabase, "Assignments")
+    {
+    }
+
     public async Task<AssignmentUpdater> CreateAsync(CancellationToken cancellationToken) =>
         new(this, await GetAllAsync(cancellationToken).ConfigureAwait(false));
 }
@@ -16,18 +20,26 @@ public class AssignmentUpdaterFactory(DocumentDatabase documentDatabase) : Docum
 /// <summary>
 /// Removes assignments; nothing is stored until CommitAsync.
 /// </summary>
-public class AssignmentUpdater(AssignmentUpdaterFactory assignments, Assignment[] loaded) : IDisposable
+public class AssignmentUpdater : IDisposable
 {
+    private readonly AssignmentUpdaterFactory _assignments;
+    private readonly Assignment[] _loaded;
     private readonly List<Assignment> _removed = new();
+
+    public AssignmentUpdater(AssignmentUpdaterFactory assignments, Assignment[] loaded)
+    {
+        _assignments = assignments;
+        _loaded = loaded;
+    }
 
     public void DeleteAll() => DeleteRange(_ => true);
 
-    public void DeleteRange(Func<Assignment, bool> predicate) => _removed.AddRange(loaded.Where(predicate).Except(_removed));
+    public void DeleteRange(Func<Assignment, bool> predicate) => _removed.AddRange(_loaded.Where(predicate).Except(_removed));
 
     public async Task CommitAsync(CancellationToken cancellationToken)
     {
         foreach (var assignment in _removed)
-            await assignments.DeleteAsync(assignment.Id, cancellationToken).ConfigureAwait(false);
+            await _assignments.DeleteAsync(assignment.Id, cancellationToken).ConfigureAwait(false);
         _removed.Clear();
     }
 

@@ -5,8 +5,15 @@ namespace Oblatix.ManicTime.Server.Ui
     /// <summary>
     /// Authenticates a UI request that authentication left anonymous with the server's scheme.
     /// </summary>
-    public class UiRequestAuthenticationMiddleware(RequestDelegate next)
+    public class UiRequestAuthenticationMiddleware
     {
+        private readonly RequestDelegate _next;
+
+        public UiRequestAuthenticationMiddleware(RequestDelegate next)
+        {
+            _next = next;
+        }
+
         public async Task Invoke(HttpContext context)
         {
             if (context.Request.Path.StartsWithSegments("/ui-api/requests") && context.User.Identity?.IsAuthenticated != true)
@@ -15,7 +22,7 @@ namespace Oblatix.ManicTime.Server.Ui
                 if (result.Succeeded)
                     context.User = result.Principal;
             }
-            await next(context);
+            await _next(context);
         }
     }
 

@@ -7,19 +7,30 @@ namespace Oblatix.ManicTime.Server.Users;
 /// user while a user slot is free; reset the password and change the e-mail of the server's own
 /// accounts when the server signs in with them.
 /// </summary>
-public class UserAllowedOperationsBuilder(string authenticationType, int currentUserId, bool isUserCountBelowLicenseLimit)
+public class UserAllowedOperationsBuilder
 {
+    private readonly string _authenticationType;
+    private readonly int _currentUserId;
+    private readonly bool _isUserCountBelowLicenseLimit;
+
+    public UserAllowedOperationsBuilder(string authenticationType, int currentUserId, bool isUserCountBelowLicenseLimit)
+    {
+        _authenticationType = authenticationType;
+        _currentUserId = currentUserId;
+        _isUserCountBelowLicenseLimit = isUserCountBelowLicenseLimit;
+    }
+
     public IReadOnlySet<ServerUserOperation> Build(ServerUser user)
     {
         var operations = new HashSet<ServerUserOperation>();
-        var isCaller = user.UserId == currentUserId;
+        var isCaller = user.UserId == _currentUserId;
         if (!isCaller)
             operations.Add(ServerUserOperation.Delete);
         if (!isCaller && !user.Archived)
             operations.Add(ServerUserOperation.Archive);
-        if (user.Archived && isUserCountBelowLicenseLimit)
+        if (user.Archived && _isUserCountBelowLicenseLimit)
             operations.Add(ServerUserOperation.Activate);
-        if (authenticationType == "ManicTime" && user.UserType == "ManicTime")
+        if (_authenticationType == "ManicTime" && user.UserType == "ManicTime")
         {
             operations.Add(ServerUserOperation.ResetPassword);
             operations.Add(ServerUserOperation.ChangeEmail);
@@ -33,9 +44,16 @@ public class UserAllowedOperationsBuilder(string authenticationType, int current
 /// <summary>
 /// The operations of each of many users, by the rules of one builder.
 /// </summary>
-public class UsersAllowedOperationsBuilder(UserAllowedOperationsBuilder userAllowedOperationsBuilder)
+public class UsersAllowedOperationsBuilder
 {
-    public IReadOnlySet<ServerUserOperation> Build(ServerUser user) => userAllowedOperationsBuilder.Build(user);
+    private readonly UserAllowedOperationsBuilder _userAllowedOperationsBuilder;
+
+    public UsersAllowedOperationsBuilder(UserAllowedOperationsBuilder userAllowedOperationsBuilder)
+    {
+        _userAllowedOperationsBuilder = userAllowedOperationsBuilder;
+    }
+
+    public IReadOnlySet<ServerUserOperation> Build(ServerUser user) => _userAllowedOperationsBuilder.Build(user);
 }
 
 public interface IUserService

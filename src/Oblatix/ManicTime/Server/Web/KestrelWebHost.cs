@@ -18,18 +18,27 @@ namespace Oblatix.ManicTime.Server.Web;
 /// An ASP.NET Core host on Kestrel whose services live in a child lifetime scope of the program's
 /// container. The startup services start with it.
 /// </summary>
-public class KestrelWebHost(ILifetimeScope lifetimeScope, GlobalAppSettings appSettings, StartupServiceController startupServiceController)
-    : IWebHost, IDisposable
+public class KestrelWebHost : IWebHost, IDisposable
 {
+    private readonly ILifetimeScope _lifetimeScope;
+    private readonly GlobalAppSettings _appSettings;
+    private readonly StartupServiceController _startupServiceController;
     private IHostBuilder _hostBuilder;
     private IHost _host;
+
+    public KestrelWebHost(ILifetimeScope lifetimeScope, GlobalAppSettings appSettings, StartupServiceController startupServiceController)
+    {
+        _lifetimeScope = lifetimeScope;
+        _appSettings = appSettings;
+        _startupServiceController = startupServiceController;
+    }
 
     public string Url { get; private set; }
 
     public void Initialize<TStartup>(Assembly[] additionalControllerAssemblies, FileLoggerWriter fileLoggerWriter) where TStartup : class
     {
         _hostBuilder = Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder()
-            .UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(lifetimeScope))
+            .UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(_lifetimeScope))
             .ConfigureLogging(logging => logging.ClearProviders().AddProvider(fileLoggerWriter))
             .ConfigureServices(services => services.AddMvcCore().ConfigureApplicationPartManager(manager =>
             {
@@ -39,13 +48,13 @@ public class KestrelWebHost(ILifetimeScope lifetimeScope, GlobalAppSettings appS
             }))
             .ConfigureWebHost(web => web
                 .UseKestrel()
-                .UseUrls(appSettings.GetSnapshot().Url())
-                .UseStartup(_ => ActivatorUtilities.CreateInstance<TStartup>(new AutofacServiceProvider(lifetimeScope))));
+                .UseUrls(_appSettings.GetSnapshot().Url())
+                .UseStartup(_ => ActivatorUtilities.CreateInstance<TStartup>(new AutofacServiceProvider(_lifetimeScope))));
     }
 
     public bool Start()
     {
-        startupServiceController.StartAllServicesAsync(CancellationToken.None).GetAwaiter().GetResult();
+        _startupServiceController.StartAllServicesAsync(CancellationToken.None).GetAwaiter().GetResult();
         _host = _hostBuilder.Build();
         _host.Start();
         Url = _host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();

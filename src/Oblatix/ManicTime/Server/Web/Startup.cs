@@ -11,12 +11,21 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Web;
 
-public class Startup(IContainer container, GlobalAppSettings appSettings)
+public class Startup
 {
     /// <summary>
     /// Where a client signs in with user name and password for its token.
     /// </summary>
     public const string TokenPath = "/api/token";
+
+    private readonly IContainer _container;
+    private readonly GlobalAppSettings _appSettings;
+
+    public Startup(IContainer container, GlobalAppSettings appSettings)
+    {
+        _container = container;
+        _appSettings = appSettings;
+    }
 
     public void ConfigureServices(IServiceCollection services)
     {
@@ -26,9 +35,9 @@ public class Startup(IContainer container, GlobalAppSettings appSettings)
         services.AddAuthentication(ServerAuthenticationSchemes.OAuth)
             .AddScheme<RopcgAuthenticationOptions, RopcgAuthenticationHandler>(ServerAuthenticationSchemes.OAuth, null);
         services.AddAuthorization();
-        services.AddContainerKeyRepository(container);
+        services.AddContainerKeyRepository(_container);
         services.AddApplicationInsightsTelemetry(options => options.EnableAdaptiveSampling = false);
-        services.AddSingleton(Options.Create(appSettings.GetSnapshot().Get<AppInsightsSamplingSettings>("appInsights.sampling") ?? new AppInsightsSamplingSettings()));
+        services.AddSingleton(Options.Create(_appSettings.GetSnapshot().Get<AppInsightsSamplingSettings>("appInsights.sampling") ?? new AppInsightsSamplingSettings()));
     }
 
     public void Configure(IApplicationBuilder app)

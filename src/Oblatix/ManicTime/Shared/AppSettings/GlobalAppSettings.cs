@@ -33,21 +33,34 @@ public interface IGlobalAppSettingsSnapshot
     JToken GetValue(string key);
 }
 
-internal class GlobalAppSettingsSnapshot(IReadOnlyList<DynamicSettings> layers) : IGlobalAppSettingsSnapshot
+internal class GlobalAppSettingsSnapshot : IGlobalAppSettingsSnapshot
 {
-    public JToken GetValue(string key) => layers.Select(a => a.Get(key)).FirstOrDefault(a => a != null);
+    private readonly IReadOnlyList<DynamicSettings> _layers;
+
+    public GlobalAppSettingsSnapshot(IReadOnlyList<DynamicSettings> layers)
+    {
+        _layers = layers;
+    }
+
+    public JToken GetValue(string key) => _layers.Select(a => a.Get(key)).FirstOrDefault(a => a != null);
 }
 
 /// <summary>
 /// The settings of the server: the defaults of Settings.json beside the binary, over them the
 /// global scope, over that the scope of the current user context; every scope is stored.
 /// </summary>
-public class GlobalAppSettings(DynamicSettings defaults)
+public class GlobalAppSettings
 {
+    private readonly DynamicSettings _defaults;
     private readonly SemaphoreSlim _updateLock = new(1, 1);
     private readonly List<Action<IGlobalAppSettingsSnapshot>> _subscribers = new();
     private IDynamicSettingsSource _source;
     private Dictionary<SettingsScope, DynamicSettings> _scopes = new();
+
+    public GlobalAppSettings(DynamicSettings defaults)
+    {
+        _defaults = defaults;
+    }
 
     public static DynamicSettings LoadDefaults() =>
         new(JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Settings.json"))));
@@ -72,7 +85,7 @@ public class GlobalAppSettings(DynamicSettings defaults)
         var sets = selectScopes?.Invoke(new[] { (_source, scopes) }) ?? new[] { scopes };
         var contextScope = includeContextScope ? UserContext.Current?.SettingsScope : null;
         var order = contextScope == null ? new[] { SettingsScope.Global } : new[] { contextScope, SettingsScope.Global };
-        var layers = order.SelectMany(scope => sets.Select(set => set.GetValueOrDefault(scope))).Where(a => a != null).Append(defaults);
+        var layers = order.SelectMany(scope => sets.Select(set => set.GetValueOrDefault(scope))).Where(a => a != null).Append(_defaults);
         return new GlobalAppSettingsSnapshot(layers.ToArray());
     }
 
@@ -117,9 +130,16 @@ public class GlobalAppSettings(DynamicSettings defaults)
         });
     }
 
-    private sealed class Unsubscriber(Action dispose) : IDisposable
+    private sealed class Unsubscriber : IDisposable
     {
-        public void Dispose() => dispose();
+        private readonly Action _dispose;
+
+        public Unsubscriber(Action dispose)
+        {
+            _dispose = dispose;
+        }
+
+        public void Dispose() => _dispose();
     }
 }
 
@@ -127,25 +147,35 @@ public class GlobalAppSettings(DynamicSettings defaults)
 /// Edits one stored scope; its reads see that scope alone. Nothing is stored until CommitAsync, and
 /// Dispose lets the next updater in.
 /// </summary>
-public class GlobalAppSettingsUpdater(GlobalAppSettings owner, SettingsScope scope, DynamicSettings settings, Action release)
-    : IGlobalAppSettingsSnapshot, IDisposable
+public class GlobalAppSettingsUpdater : IGlobalAppSettingsSnapshot, IDisposable
 {
-    private Action _release = release;
+    private readonly GlobalAppSettings _owner;
+    private readonly SettingsScope _scope;
+    private readonly DynamicSettings _settings;
+    private Action _release;
 
-    public JToken GetValue(string key) => settings.Get(key);
+    public GlobalAppSettingsUpdater(GlobalAppSettings owner, SettingsScope scope, DynamicSettings settings, Action release)
+    {
+        _owner = owner;
+        _scope = scope;
+        _settings = settings;
+        _release = release;
+    }
+
+    public JToken GetValue(string key) => _settings.Get(key);
 
     private static readonly JsonSerializer s_serializer = JsonSerializer.Create(new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() });
 
     /// <summary>
     /// Sets the value, its properties named in camelCase as the keys are.
     /// </summary>
-    public void Set(string key, object value) => settings.Set(key, value == null ? JValue.CreateNull() : JToken.FromObject(value, s_serializer));
+    public void Set(string key, object value) => _settings.Set(key, value == null ? JValue.CreateNull() : JToken.FromObject(value, s_serializer));
 
-    public void Delete(string key) => settings.Delete(key);
+    public void Delete(string key) => _settings.Delete(key);
 
-    public string[] GetAllRootKeys() => settings.Root.Properties().Select(a => a.Name).ToArray();
+    public string[] GetAllRootKeys() => _settings.Root.Properties().Select(a => a.Name).ToArray();
 
-    public Task CommitAsync(CancellationToken cancellationToken = default) => owner.CommitAsync(scope, settings, cancellationToken);
+    public Task CommitAsync(CancellationToken cancellationToken = default) => _owner.CommitAsync(_scope, _settings, cancellationToken);
 
     public void Dispose() => Interlocked.Exchange(ref _release, null)?.Invoke();
 }

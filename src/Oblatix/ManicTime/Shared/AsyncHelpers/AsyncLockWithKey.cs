@@ -5,9 +5,14 @@ namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 /// <summary>
 /// One asynchronous lock per key; with ignoreCase, keys that differ in letter case share a lock.
 /// </summary>
-public class AsyncLockWithKey(bool ignoreCase)
+public class AsyncLockWithKey
 {
-    private readonly ConcurrentDictionary<string, SemaphoreSlim> _locks = new(ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, SemaphoreSlim> _locks;
+
+    public AsyncLockWithKey(bool ignoreCase)
+    {
+        _locks = new(ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
+    }
 
     public Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken) => LockAsync(key, Timeout.InfiniteTimeSpan, cancellationToken);
 
@@ -22,9 +27,14 @@ public class AsyncLockWithKey(bool ignoreCase)
         return new Releaser(semaphore);
     }
 
-    private sealed class Releaser(SemaphoreSlim semaphore) : IDisposable
+    private sealed class Releaser : IDisposable
     {
-        private SemaphoreSlim _semaphore = semaphore;
+        private SemaphoreSlim _semaphore;
+
+        public Releaser(SemaphoreSlim semaphore)
+        {
+            _semaphore = semaphore;
+        }
 
         public void Dispose() => Interlocked.Exchange(ref _semaphore, null)?.Release();
     }

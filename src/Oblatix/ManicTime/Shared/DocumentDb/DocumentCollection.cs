@@ -8,13 +8,22 @@ public interface IDocument
 /// <summary>
 /// The documents "{name}/{id}" of one kind.
 /// </summary>
-public class DocumentCollection<T>(DocumentDatabase documentDatabase, string name) where T : IDocument
+public class DocumentCollection<T> where T : IDocument
 {
-    public Task<T[]> GetAllAsync(CancellationToken cancellationToken) => documentDatabase.GetAllAsync<T>(name + "/", cancellationToken);
+    private readonly DocumentDatabase _documentDatabase;
+    private readonly string _name;
 
-    public Task SaveAsync(T document, CancellationToken cancellationToken) => documentDatabase.SaveAsync(name + "/" + document.Id, document, cancellationToken);
+    public DocumentCollection(DocumentDatabase documentDatabase, string name)
+    {
+        _documentDatabase = documentDatabase;
+        _name = name;
+    }
 
-    public Task DeleteAsync(int id, CancellationToken cancellationToken) => documentDatabase.DeleteAsync(name + "/" + id, cancellationToken);
+    public Task<T[]> GetAllAsync(CancellationToken cancellationToken) => _documentDatabase.GetAllAsync<T>(_name + "/", cancellationToken);
+
+    public Task SaveAsync(T document, CancellationToken cancellationToken) => _documentDatabase.SaveAsync(_name + "/" + document.Id, document, cancellationToken);
+
+    public Task DeleteAsync(int id, CancellationToken cancellationToken) => _documentDatabase.DeleteAsync(_name + "/" + id, cancellationToken);
 
     protected async Task DeleteWhereAsync(Func<T, bool> predicate, CancellationToken cancellationToken)
     {

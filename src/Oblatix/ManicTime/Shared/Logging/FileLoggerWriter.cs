@@ -13,7 +13,7 @@ public class FileLoggerWriter : ILoggerProvider
     public FileLoggerWriter(string logsDir)
     {
         Directory.CreateDirectory(logsDir);
-        FilePath = Path.Combine(logsDir, "ManicTimeServer.log");
+        FilePath = Path.Combine(logsDir, "TimeTrackingServer.log");
     }
 
     public string FilePath { get; }
@@ -32,8 +32,17 @@ public class FileLoggerWriter : ILoggerProvider
     {
     }
 
-    private class FileLogger(FileLoggerWriter writer, string category) : ILogger
+    private class FileLogger : ILogger
     {
+        private readonly FileLoggerWriter _writer;
+        private readonly string _category;
+
+        public FileLogger(FileLoggerWriter writer, string category)
+        {
+            _writer = writer;
+            _category = category;
+        }
+
         public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
 
         public bool IsEnabled(LogLevel logLevel) => logLevel >= LogLevel.Information;
@@ -41,7 +50,7 @@ public class FileLoggerWriter : ILoggerProvider
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
         {
             if (IsEnabled(logLevel))
-                writer.Write(logLevel.ToString(), category, formatter(state, exception) + (exception == null ? "" : Environment.NewLine + exception));
+                _writer.Write(logLevel.ToString(), _category, formatter(state, exception) + (exception == null ? "" : Environment.NewLine + exception));
         }
     }
 }

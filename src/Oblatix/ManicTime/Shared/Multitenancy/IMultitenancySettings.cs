@@ -7,7 +7,14 @@ public interface IMultitenancySettings
     bool Enabled { get; }
 }
 
-public class MultitenancySettings(GlobalAppSettings appSettings) : IMultitenancySettings
+public class MultitenancySettings : IMultitenancySettings
 {
-    public bool Enabled => appSettings.GetSnapshot().MultitenancyEnabled();
+    private readonly GlobalAppSettings _appSettings;
+
+    public MultitenancySettings(GlobalAppSettings appSettings)
+    {
+        _appSettings = appSettings;
+    }
+
+    public bool Enabled => _appSettings.GetSnapshot().MultitenancyEnabled();
 }

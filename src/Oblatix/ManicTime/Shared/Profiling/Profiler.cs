@@ -19,9 +19,18 @@ public static class Profiler
     internal static string Summary() => string.Join(Environment.NewLine,
         s_totals.OrderBy(a => a.Key).Select(a => $"  {a.Key}: {a.Value.Count} x, {a.Value.Total.TotalMilliseconds:0} ms"));
 
-    private sealed class Scope(string name, Stopwatch stopwatch) : IDisposable
+    private sealed class Scope : IDisposable
     {
-        public void Dispose() => s_totals.AddOrUpdate(name, (1, stopwatch.Elapsed), (_, v) => (v.Count + 1, v.Total + stopwatch.Elapsed));
+        private readonly string _name;
+        private readonly Stopwatch _stopwatch;
+
+        public Scope(string name, Stopwatch stopwatch)
+        {
+            _name = name;
+            _stopwatch = stopwatch;
+        }
+
+        public void Dispose() => s_totals.AddOrUpdate(_name, (1, _stopwatch.Elapsed), (_, v) => (v.Count + 1, v.Total + _stopwatch.Elapsed));
     }
 }
 

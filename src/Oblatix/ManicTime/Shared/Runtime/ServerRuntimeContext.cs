@@ -23,11 +23,16 @@ public class ServerStartupArguments
     public static ServerStartupArguments Parse(string[] args) => new() { JsonConsole = args.Contains("--json-console") };
 }
 
-public class ServerRuntimeContext(ServerStartupArguments startupArguments)
+public class ServerRuntimeContext
 {
     private readonly Stopwatch _appTime = Stopwatch.StartNew();
 
-    public ServerStartupArguments StartupArguments { get; } = startupArguments;
+    public ServerRuntimeContext(ServerStartupArguments startupArguments)
+    {
+        StartupArguments = startupArguments;
+    }
+
+    public ServerStartupArguments StartupArguments { get; }
 
     public TimeSpan AppTime => _appTime.Elapsed;
 }

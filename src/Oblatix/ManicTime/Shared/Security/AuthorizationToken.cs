@@ -14,9 +14,14 @@ public enum Operation
 /// <summary>
 /// The operations a user may carry out, as its server roles grant them.
 /// </summary>
-public class AuthorizationToken(IEnumerable<Operation> operations)
+public class AuthorizationToken
 {
-    private readonly HashSet<Operation> _operations = operations.ToHashSet();
+    private readonly HashSet<Operation> _operations;
+
+    public AuthorizationToken(IEnumerable<Operation> operations)
+    {
+        _operations = operations.ToHashSet();
+    }
 
     /// <summary>
     /// The token of work that runs for no signed-in caller; it allows nothing.
@@ -32,7 +37,12 @@ public class AuthorizationToken(IEnumerable<Operation> operations)
     }
 }
 
-public class OperationNotAuthorizedException(Operation operation) : Exception($"Operation {operation} is not allowed.");
+public class OperationNotAuthorizedException : Exception
+{
+    public OperationNotAuthorizedException(Operation operation) : base($"Operation {operation} is not allowed.")
+    {
+    }
+}
 
 public interface IAuthorizationTokenAccessor
 {

@@ -17,13 +17,19 @@ public interface IStartupService
 /// <summary>
 /// Starts the startup services in registration order and stops the started ones in reverse.
 /// </summary>
-public class StartupServiceController(IEnumerable<IStartupService> services)
+public class StartupServiceController
 {
+    private readonly IEnumerable<IStartupService> _services;
     private readonly Stack<IStartupService> _started = new();
+
+    public StartupServiceController(IEnumerable<IStartupService> services)
+    {
+        _services = services;
+    }
 
     public async Task StartAllServicesAsync(CancellationToken cancellationToken)
     {
-        foreach (var service in services)
+        foreach (var service in _services)
         {
             var result = await service.StartAsync(cancellationToken).ConfigureAwait(false);
             _started.Push(service);

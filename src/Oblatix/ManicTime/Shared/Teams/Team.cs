@@ -18,20 +18,26 @@ public record TeamSaved(Team Team);
 /// <summary>
 /// The teams as documents "Teams/{id}"; each saved team is told to the subscribers.
 /// </summary>
-public class TeamDatabase(DocumentDatabase documentDatabase) : IObservable<TeamSaved>
+public class TeamDatabase : IObservable<TeamSaved>
 {
+    private readonly DocumentDatabase _documentDatabase;
     private readonly Subject<TeamSaved> _saved = new();
+
+    public TeamDatabase(DocumentDatabase documentDatabase)
+    {
+        _documentDatabase = documentDatabase;
+    }
 
     public IDisposable Subscribe(IObserver<TeamSaved> observer) => _saved.Subscribe(observer);
 
     public async Task<Team[]> GetAllAsync(CancellationToken cancellationToken) =>
-        (await documentDatabase.GetAllAsync<Team>("Teams/", cancellationToken).ConfigureAwait(false)).OrderBy(a => a.Id).ToArray();
+        (await _documentDatabase.GetAllAsync<Team>("Teams/", cancellationToken).ConfigureAwait(false)).OrderBy(a => a.Id).ToArray();
 
     public async Task<Team> SaveAsync(Team team, CancellationToken cancellationToken)
     {
         if (team.Id == 0)
-            team = team with { Id = await documentDatabase.NextIdAsync("Teams", cancellationToken).ConfigureAwait(false) };
-        await documentDatabase.SaveAsync("Teams/" + team.Id, team, cancellationToken).ConfigureAwait(false);
+            team = team with { Id = await _documentDatabase.NextIdAsync("Teams", cancellationToken).ConfigureAwait(false) };
+        await _documentDatabase.SaveAsync("Teams/" + team.Id, team, cancellationToken).ConfigureAwait(false);
         _saved.OnNext(new TeamSaved(team));
         return team;
     }

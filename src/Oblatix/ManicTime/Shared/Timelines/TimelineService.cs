@@ -35,18 +35,27 @@ public interface ITimelineService
 /// <summary>
 /// The timelines, with their tags, as documents "Timelines/{key}".
 /// </summary>
-public class TimelineService(DocumentDatabase documentDatabase, ILogger<TimelineService> logger) : ITimelineService
+public class TimelineService : ITimelineService
 {
-    public Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken) => documentDatabase.GetAllAsync<Timeline>("Timelines/", cancellationToken);
+    private readonly DocumentDatabase _documentDatabase;
+    private readonly ILogger<TimelineService> _logger;
 
-    public Task<Timeline> GetTimelineAsync(string timelineKey) => documentDatabase.GetAsync<Timeline>("Timelines/" + timelineKey);
+    public TimelineService(DocumentDatabase documentDatabase, ILogger<TimelineService> logger)
+    {
+        _documentDatabase = documentDatabase;
+        _logger = logger;
+    }
+
+    public Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken) => _documentDatabase.GetAllAsync<Timeline>("Timelines/", cancellationToken);
+
+    public Task<Timeline> GetTimelineAsync(string timelineKey) => _documentDatabase.GetAsync<Timeline>("Timelines/" + timelineKey);
 
     public Task SaveTimelineAsync(Timeline timeline, CancellationToken cancellationToken) =>
-        documentDatabase.SaveAsync("Timelines/" + timeline.TimelineKey.Key, timeline, cancellationToken);
+        _documentDatabase.SaveAsync("Timelines/" + timeline.TimelineKey.Key, timeline, cancellationToken);
 
     public async Task DeleteTimelineAsync(TimelineKey timelineKey, string reason, string details, CancellationToken cancellationToken)
     {
-        await documentDatabase.DeleteAsync("Timelines/" + timelineKey.Key, cancellationToken).ConfigureAwait(false);
-        logger.LogInformation("Timeline {key} deleted: {reason} {details}", timelineKey.Key, reason, details);
+        await _documentDatabase.DeleteAsync("Timelines/" + timelineKey.Key, cancellationToken).ConfigureAwait(false);
+        _logger.LogInformation("Timeline {key} deleted: {reason} {details}", timelineKey.Key, reason, details);
     }
 }

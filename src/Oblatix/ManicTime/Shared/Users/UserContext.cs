@@ -6,9 +6,16 @@ namespace Oblatix.ManicTime.Shared.Users;
 /// <summary>
 /// Who the current work runs for: the user, what it may do, and its settings scope.
 /// </summary>
-public class UserContext(ServerUser user, AuthorizationToken authorizationToken, SettingsScope settingsScope)
+public class UserContext
 {
     private static readonly AsyncLocal<UserContext> s_current = new();
+
+    public UserContext(ServerUser user, AuthorizationToken authorizationToken, SettingsScope settingsScope)
+    {
+        User = user;
+        AuthorizationToken = authorizationToken;
+        SettingsScope = settingsScope;
+    }
 
     public static UserContext Current
     {
@@ -16,9 +23,9 @@ public class UserContext(ServerUser user, AuthorizationToken authorizationToken,
         internal set => s_current.Value = value;
     }
 
-    public ServerUser User { get; } = user;
-    public AuthorizationToken AuthorizationToken { get; } = authorizationToken;
-    public SettingsScope SettingsScope { get; } = settingsScope;
+    public ServerUser User { get; }
+    public AuthorizationToken AuthorizationToken { get; }
+    public SettingsScope SettingsScope { get; }
 }
 
 public interface IUserContextScopeFactory
@@ -38,9 +45,16 @@ public class UserContextScopeFactory : IUserContextScopeFactory
         return new Scope(() => UserContext.Current = previous);
     }
 
-    private sealed class Scope(Action dispose) : IDisposable
+    private sealed class Scope : IDisposable
     {
-        public void Dispose() => dispose();
+        private readonly Action _dispose;
+
+        public Scope(Action dispose)
+        {
+            _dispose = dispose;
+        }
+
+        public void Dispose() => _dispose();
     }
 }
 

@@ -47,12 +47,19 @@ public interface IUserDatabase
 /// <summary>
 /// The users as documents "Users/{id}".
 /// </summary>
-public class UserDatabase(DocumentDatabase documentDatabase) : IUserDatabase
+public class UserDatabase : IUserDatabase
 {
+    private readonly DocumentDatabase _documentDatabase;
+
+    public UserDatabase(DocumentDatabase documentDatabase)
+    {
+        _documentDatabase = documentDatabase;
+    }
+
     public event Action Changed;
 
     public async Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken) =>
-        (await documentDatabase.GetAllAsync<ServerUser>("Users/", cancellationToken).ConfigureAwait(false))
+        (await _documentDatabase.GetAllAsync<ServerUser>("Users/", cancellationToken).ConfigureAwait(false))
         .Where(query.Matches).OrderBy(a => a.UserId).ToArray();
 
     public Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken) => GetAsync(UserDatabaseQuery.All, cancellationToken);
@@ -63,15 +70,15 @@ public class UserDatabase(DocumentDatabase documentDatabase) : IUserDatabase
     public async Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken)
     {
         if (user.UserId == 0)
-            user = user with { UserId = await documentDatabase.NextIdAsync("Users", cancellationToken).ConfigureAwait(false) };
-        await documentDatabase.SaveAsync("Users/" + user.UserId, user, cancellationToken).ConfigureAwait(false);
+            user = user with { UserId = await _documentDatabase.NextIdAsync("Users", cancellationToken).ConfigureAwait(false) };
+        await _documentDatabase.SaveAsync("Users/" + user.UserId, user, cancellationToken).ConfigureAwait(false);
         Changed?.Invoke();
         return user;
     }
 
     public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
     {
-        await documentDatabase.DeleteAsync("Users/" + userId, cancellationToken).ConfigureAwait(false);
+        await _documentDatabase.DeleteAsync("Users/" + userId, cancellationToken).ConfigureAwait(false);
         Changed?.Invoke();
     }
 }

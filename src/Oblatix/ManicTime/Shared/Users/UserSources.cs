@@ -47,7 +47,12 @@ public class ManicTimeUser : IUserSource
 
 public record GetOrCreateUserResult(ServerUser ServerUser, bool UserExisted);
 
-public class UserNotFoundException() : NotFoundException("User not found.");
+public class UserNotFoundException : NotFoundException
+{
+    public UserNotFoundException() : base("User not found.")
+    {
+    }
+}
 
 public static class UserTypeAndKey
 {

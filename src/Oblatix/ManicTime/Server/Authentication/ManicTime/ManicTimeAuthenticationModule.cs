@@ -41,8 +41,15 @@ public class ManicTimeAuthenticationModule : Module
 /// Runs the rest of an authenticated request in the signed-in user's context; an operation that the
 /// user is not allowed answers 403.
 /// </summary>
-public class UserContextMiddleware(RequestDelegate next)
+public class UserContextMiddleware
 {
+    private readonly RequestDelegate _next;
+
+    public UserContextMiddleware(RequestDelegate next)
+    {
+        _next = next;
+    }
+
     public async Task Invoke(HttpContext context, IUserDatabase userDatabase, ServerRoleDatabase serverRoleDatabase, IUserContextScopeFactory userContextScopeFactory)
     {
         var userKey = context.User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
@@ -51,7 +58,7 @@ public class UserContextMiddleware(RequestDelegate next)
             : (await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", userKey), context.RequestAborted)).SingleOrDefault();
         if (user == null)
         {
-            await next(context);
+            await _next(context);
             return;
         }
 
@@ -60,7 +67,7 @@ public class UserContextMiddleware(RequestDelegate next)
         {
             try
             {
-                await next(context);
+                await _next(context);
             }
             catch (OperationNotAuthorizedException) when (!context.Response.HasStarted)
             {

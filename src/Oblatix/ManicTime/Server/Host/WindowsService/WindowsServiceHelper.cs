@@ -5,7 +5,7 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService;
 
 public static class WindowsServiceHelper
 {
-    public const string ServiceName = "ManicTimeServer";
+    public const string ServiceName = "TimeTrackingServer";
 
     /// <summary>
     /// Runs where the server is a Windows service; the service name is fixed, so nothing is read

@@ -9,4 +9,9 @@ public record AnnualLeavePerson(int Id);
 /// </summary>
 public record AnnualLeave(int Id, AnnualLeavePerson Person) : IDocument;
 
-public class AnnualLeaveDatabase(DocumentDatabase documentDatabase) : DocumentCollection<AnnualLeave>(documentDatabase, "AnnualLeaves");
+public class AnnualLeaveDatabase : DocumentCollection<AnnualLeave>
+{
+    public AnnualLeaveDatabase(DocumentDatabase documentDatabase) : base(documentDatabase, "AnnualLeaves")
+    {
+    }
+}

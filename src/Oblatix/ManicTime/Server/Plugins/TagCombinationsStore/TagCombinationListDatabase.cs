@@ -7,7 +7,11 @@ public record TagCombinationList(int Id) : IDocument;
 /// <summary>
 /// The tag combination lists of the tenant; this server has one tenant.
 /// </summary>
-public class TagCombinationListDatabase(DocumentDatabase documentDatabase) : DocumentCollection<TagCombinationList>(documentDatabase, "TagCombinationLists")
+public class TagCombinationListDatabase : DocumentCollection<TagCombinationList>
 {
+    public TagCombinationListDatabase(DocumentDatabase documentDatabase) : base(documentDatabase, "TagCombinationLists")
+    {
+    }
+
     public Task DeleteAllForTenantAsync(CancellationToken cancellationToken) => DeleteWhereAsync(_ => true, cancellationToken);
 }

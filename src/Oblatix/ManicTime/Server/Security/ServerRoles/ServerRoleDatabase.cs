@@ -12,11 +12,18 @@ public record ServerRole(int Id, string Name, int[] UserIds, Operation[] Operati
 /// <summary>
 /// The server roles as documents "Roles/{id}".
 /// </summary>
-public class ServerRoleDatabase(DocumentDatabase documentDatabase)
+public class ServerRoleDatabase
 {
-    public Task<ServerRole[]> GetAllAsync(CancellationToken cancellationToken) => documentDatabase.GetAllAsync<ServerRole>("Roles/", cancellationToken);
+    private readonly DocumentDatabase _documentDatabase;
 
-    public Task SaveAsync(ServerRole role, CancellationToken cancellationToken) => documentDatabase.SaveAsync("Roles/" + role.Id, role, cancellationToken);
+    public ServerRoleDatabase(DocumentDatabase documentDatabase)
+    {
+        _documentDatabase = documentDatabase;
+    }
+
+    public Task<ServerRole[]> GetAllAsync(CancellationToken cancellationToken) => _documentDatabase.GetAllAsync<ServerRole>("Roles/", cancellationToken);
+
+    public Task SaveAsync(ServerRole role, CancellationToken cancellationToken) => _documentDatabase.SaveAsync("Roles/" + role.Id, role, cancellationToken);
 
     public async Task<AuthorizationToken> GetAuthorizationTokenAsync(int userId, CancellationToken cancellationToken) =>
         new((await GetAllAsync(cancellationToken).ConfigureAwait(false))
