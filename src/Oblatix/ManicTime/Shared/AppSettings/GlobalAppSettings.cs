@@ -1,3 +1,4 @@
+using System.Reactive.Disposables;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
@@ -123,23 +124,11 @@ public class GlobalAppSettings
     {
         lock (_subscribers)
             _subscribers.Add(onChanged);
-        return new Unsubscriber(() =>
+        return Disposable.Create(() =>
         {
             lock (_subscribers)
                 _subscribers.Remove(onChanged);
         });
-    }
-
-    private sealed class Unsubscriber : IDisposable
-    {
-        private readonly Action _dispose;
-
-        public Unsubscriber(Action dispose)
-        {
-            _dispose = dispose;
-        }
-
-        public void Dispose() => _dispose();
     }
 }
 

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reactive.Disposables;
 
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
@@ -24,18 +25,6 @@ public class AsyncLockWithKey
         var semaphore = _locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
         if (!await semaphore.WaitAsync(timeout, cancellationToken).ConfigureAwait(false))
             throw new TimeoutException($"The lock of {key} was not free within {timeout}.");
-        return new Releaser(semaphore);
-    }
-
-    private sealed class Releaser : IDisposable
-    {
-        private SemaphoreSlim _semaphore;
-
-        public Releaser(SemaphoreSlim semaphore)
-        {
-            _semaphore = semaphore;
-        }
-
-        public void Dispose() => Interlocked.Exchange(ref _semaphore, null)?.Release();
+        return Disposable.Create(() => semaphore.Release());
     }
 }

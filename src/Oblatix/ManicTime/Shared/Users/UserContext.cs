@@ -1,3 +1,4 @@
+using System.Reactive.Disposables;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Security;
 
@@ -42,19 +43,7 @@ public class UserContextScopeFactory : IUserContextScopeFactory
     {
         var previous = UserContext.Current;
         UserContext.Current = userContext;
-        return new Scope(() => UserContext.Current = previous);
-    }
-
-    private sealed class Scope : IDisposable
-    {
-        private readonly Action _dispose;
-
-        public Scope(Action dispose)
-        {
-            _dispose = dispose;
-        }
-
-        public void Dispose() => _dispose();
+        return Disposable.Create(() => UserContext.Current = previous);
     }
 }
 
