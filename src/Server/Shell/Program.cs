@@ -28,6 +28,7 @@ public static class Program
         {
             HostEnvironment.Type = HostEnvironmentType.WindowsService;
             ServiceBase.Run(new WebHostService(webHostController));
+            webHostController.Shutdown();
             return 0;
         }
 
