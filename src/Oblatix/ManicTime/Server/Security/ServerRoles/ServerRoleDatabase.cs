@@ -7,23 +7,16 @@ namespace Oblatix.ManicTime.Server.Security.ServerRoles;
 /// A role grants its operations to its users: over everyone, or, with TeamIds, over the members of
 /// those teams only.
 /// </summary>
-public record ServerRole(int Id, string Name, int[] UserIds, Operation[] Operations, int[] TeamIds = null);
+public record ServerRole(int Id, string Name, int[] UserIds, Operation[] Operations, int[] TeamIds = null) : IDocument;
 
 /// <summary>
 /// The server roles as documents "Roles/{id}".
 /// </summary>
-public class ServerRoleDatabase
+public class ServerRoleDatabase : DocumentCollection<ServerRole>
 {
-    private readonly DocumentDatabase _documentDatabase;
-
-    public ServerRoleDatabase(DocumentDatabase documentDatabase)
+    public ServerRoleDatabase(DocumentDatabase documentDatabase) : base(documentDatabase, "Roles")
     {
-        _documentDatabase = documentDatabase;
     }
-
-    public Task<ServerRole[]> GetAllAsync(CancellationToken cancellationToken) => _documentDatabase.GetAllAsync<ServerRole>("Roles/", cancellationToken);
-
-    public Task SaveAsync(ServerRole role, CancellationToken cancellationToken) => _documentDatabase.SaveAsync("Roles/" + role.Id, role, cancellationToken);
 
     public async Task<AuthorizationToken> GetAuthorizationTokenAsync(int userId, CancellationToken cancellationToken) =>
         new((await GetAllAsync(cancellationToken).ConfigureAwait(false))
