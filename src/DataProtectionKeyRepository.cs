@@ -82,9 +82,10 @@ internal class DataProtectionKeyRepository : IXmlRepository
         catch (Exception ex)
         {
             _logger.LogError(ex, "Unable to read {File} keyring.", file);
-            // A keyring that cannot be read or decrypted is deleted, so the same failure is logged
-            // once and not on every later read.
-            File.Delete(file);
+            // A keyring that was read but cannot be decrypted is deleted, so the same failure is
+            // logged once and not on every later read. One that could not be read is kept.
+            if (ex is not IOException and not UnauthorizedAccessException)
+                File.Delete(file);
 
             return null;
         }

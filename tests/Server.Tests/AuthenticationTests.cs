@@ -72,6 +72,7 @@ public class AuthenticationTests
             Assert.Equal((HttpStatusCode.BadRequest, "invalid_request"), await ErrorOf(SendAsync(client, HttpMethod.Get, url + "/api/token", null)));
             Assert.Equal((HttpStatusCode.BadRequest, "unsupported_grant_type"), await ErrorOf(PostTokenAsync(client, url, ("grant_type", "client_credentials"))));
 
+            client.DefaultRequestHeaders.Accept.ParseAdd("application/json, text/json");
             foreach (var token in new[] { null, "wrong" })
             {
                 var (status, body) = await SendAsync(client, HttpMethod.Get, url + "/ui-api/license", token);

@@ -28,6 +28,9 @@ public class HostPartsTests
         var protectedValue = Protector(host).Protect("value");
         var keyFile = Assert.Single(Directory.GetFiles(Path.Combine(host.DataDir, "DataProtection")));
         Assert.DoesNotContain("<key", File.ReadAllText(keyFile));
+        using (new FileStream(keyFile, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Empty(host.Get<DataProtectionKeyRepository>().GetAllElements());
+        Assert.True(File.Exists(keyFile));
         var garbage = Path.Combine(host.DataDir, "DataProtection", "garbage.keyring.bin");
         File.WriteAllBytes(garbage, new byte[] { 1, 2, 3 });
 

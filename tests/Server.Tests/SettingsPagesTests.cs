@@ -60,6 +60,7 @@ public class SettingsPagesTests
         using var host = new TestHost();
         host.StartContainer();
         await host.AddUserAsync("admin", "pw", Operation.ReadServerSetup);
+        await host.AddUserAsync("user", "pw");
         var locked = await host.AddUserAsync("locked", "pw");
         await host.Get<Oblatix.ManicTime.Shared.Users.IUserDatabase>().SaveAsync(locked.Lock("x"), CancellationToken.None);
         await SetGlobalAsync(host, "deployment", new DeploymentFileDto { Server = new ClientSettingsServerDto { Password = TripleDesKeyring.EncryptString("client") } });
@@ -76,6 +77,8 @@ public class SettingsPagesTests
             Assert.Equal("forbid", (string)file["_override"]);
             Assert.Equal(url, (string)file["server"]!["url"]);
             Assert.NotNull(file["server"]!["password"]);
+            Assert.Equal(HttpStatusCode.Forbidden, (await CallAsync(page, "token-user", HttpMethod.Post)).Status);
+            Assert.Equal(HttpStatusCode.Forbidden, (await CallAsync(page + "/checkUser?clientUsername=admin", "token-user")).Status);
 
             async Task<string> Check(string name) => (string)JToken.Parse((await CallAsync(page + "/checkUser?clientUsername=" + Uri.EscapeDataString(name), "token-admin")).Body);
             Assert.Equal("Invalid", await Check(""));

@@ -42,13 +42,12 @@ namespace Oblatix.ManicTime.Server.ActiveDirectory
         }
 
         /// <summary>
-        /// Looks up the group by SID in the domain of the current context; domainName is not passed
-        /// to the context here, unlike in GetGroups.
+        /// Looks up the group by SID in the named domain, as GetGroups lists them.
         /// </summary>
         public ActiveDirectoryGroup GetGroup(string domainName, string groupSid, bool includeUsers)
         {
             using (Profiler.Task($"WindowsActiveDirectoryApi.GetGroup ({includeUsers})"))
-            using (var domainContext = new PrincipalContext(ContextType.Domain))
+            using (var domainContext = new PrincipalContext(ContextType.Domain, domainName))
             using (var groupPrincipal = GroupPrincipal.FindByIdentity(domainContext, IdentityType.Sid, groupSid))
             {
                 // An unknown SID yields null rather than an exception.

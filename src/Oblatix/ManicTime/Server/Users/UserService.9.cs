@@ -17,7 +17,7 @@ public partial class UserService : IUserService
         {
             throw new ArgumentException("UnlockUser arguments are missing.");
         }
-        var userResult = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None)
+        var userResult = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken)
             .ConfigureAwait(false)).SingleOrDefault();
         if (userResult is null || userResult.LockSecret is not { } lockSecret || TripleDesKeyring.DecryptString(lockSecret) != manicTimeUser.LockSecret)
         {

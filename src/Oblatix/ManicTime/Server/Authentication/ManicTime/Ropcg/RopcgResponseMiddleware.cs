@@ -51,7 +51,7 @@ public class RopcgResponseMiddleware
         var mediaType = context.Request.Headers[HeaderNames.Accept].FirstOrDefault() ??
                         context.Request.Headers[HeaderNames.ContentType].FirstOrDefault() ?? "";
         var mediaTypes = mediaType.Split(',').Select(a => a.Trim());
-        var bestMediaType = formatter.SupportedMediaTypes.SingleOrDefault(a =>
+        var bestMediaType = formatter.SupportedMediaTypes.FirstOrDefault(a =>
         {
             var smt = a;
             return mediaTypes.Any(c => c.Equals(smt, StringComparison.OrdinalIgnoreCase));

@@ -41,7 +41,7 @@ namespace Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAs
                     // settings produce no log line.
                     if (_apiKey != prev)
                     {
-                        _logger.LogInformation(_apiKey == "" ? "WebCat API key is not set" : "WebCat API key has been set");
+                        _logger.LogInformation(string.IsNullOrEmpty(_apiKey) ? "WebCat API key is not set" : "WebCat API key has been set");
                     }
 
                     _refreshApiKey = false;

@@ -55,6 +55,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
         [Route("checkUser")]
         public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.ReadServerSetup);
+
             try
             {
                 if (string.IsNullOrEmpty(clientUsername))
@@ -107,6 +109,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
         [Route("")]
         public object Post(CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.ReadServerSetup);
+
             Response.ContentType = MediaTypes.ApplicationJson;
 
             Response.Headers.Append("Content-Disposition", new StringValues("attachment; filename=ManicTimeTrackerSettings.json"));
