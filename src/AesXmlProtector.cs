@@ -31,9 +31,7 @@ internal static class AesXmlProtector
         cs.FlushFinalBlock();
         ms.Position = 0;
 
-        var encrypted = ms.ToArray();
-
-        return encrypted;
+        return ms.ToArray();
     }
 
     static public XElement DecryptXml(byte[] encrypted)
@@ -51,8 +49,6 @@ internal static class AesXmlProtector
         cs.FlushFinalBlock();
         ms.Position = 0;
 
-        var element = XElement.Load(ms);
-
-        return element;
+        return XElement.Load(ms);
     }
 }

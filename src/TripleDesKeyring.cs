@@ -15,14 +15,12 @@ internal static class TripleDesKeyring
 
    internal static void SetKeyBytes(byte[] bytes)
    {
-      var keyBytes = bytes;
-      _getKey = () => keyBytes;
+      _getKey = () => bytes;
    }
 
    internal static void SetIvBytes(byte[] bytes)
    {
-      var ivBytes = bytes;
-      _getIv = () => ivBytes;
+      _getIv = () => bytes;
    }
 
    /// <summary>
@@ -35,8 +33,7 @@ internal static class TripleDesKeyring
       using var encryptor = tripleDes.CreateEncryptor(_getKey(), _getIv());
       var plainBytes = Encoding.UTF8.GetBytes(plainText);
       var encryptedBytes = encryptor.TransformFinalBlock(plainBytes, 0, plainBytes.Length);
-      var result = Convert.ToBase64String(encryptedBytes);
-      return result;
+      return Convert.ToBase64String(encryptedBytes);
    }
 
    /// <summary>
@@ -49,8 +46,7 @@ internal static class TripleDesKeyring
       using var decryptor = tripleDes.CreateDecryptor(_getKey(), _getIv());
       var encryptedBytes = Convert.FromBase64String(encryptedText);
       var plainBytes = decryptor.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
-      var result = Encoding.UTF8.GetString(plainBytes);
-      return result;
+      return Encoding.UTF8.GetString(plainBytes);
    }
 
    private static void EnsureInitialized()

@@ -107,10 +107,9 @@ public class ExtendedSamplingTelemetryProcessor : ITelemetryProcessor
         {
             if (telemetry is TraceTelemetry traceTelemetry)
             {
-                var s = traceTelemetry.SeverityLevel;
                 // Only trace telemetry is checked. A trace with no severity compares as false and
                 // stays subject to sampling.
-                return s >= _excludedMinSeverityLevel;
+                return traceTelemetry.SeverityLevel >= _excludedMinSeverityLevel;
             }
         }
 

@@ -110,9 +110,7 @@ namespace Oblatix.ManicTime.Server.Users
                 newUser = newUser.Archive();
             }
 
-            var savedUser = await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
-
-            return savedUser;
+            return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<ServerUser?> DeactivateUserAsync(

@@ -29,11 +29,10 @@ public partial class UserService : IUserService
     {
         using var _ = Profiler.Task("UserService.GetAsync");
 
-        ServerUser? userOrNull = (await _userDatabase
+        return (await _userDatabase
             .GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey),
                 cancellationToken)
             .ConfigureAwait(false)).SingleOrDefault();
-        return userOrNull;
     }
 
     public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(

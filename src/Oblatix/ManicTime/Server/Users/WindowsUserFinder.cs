@@ -41,7 +41,7 @@ namespace Oblatix.ManicTime.Server.Users
 		[SupportedOSPlatform("windows")]
 		public Task<UserDetails> GetUserDetailsAsync(string securityIdentifier, CancellationToken cancellationToken)
 		{
-			return Task.Run((Func<UserDetails>)(() =>
+			return Task.Run(() =>
 			{
 				try
 				{ 
@@ -64,7 +64,7 @@ namespace Oblatix.ManicTime.Server.Users
 					ApplicationLog.WriteError(ex);
 				}
 				return null;
-			}), cancellationToken);
+			}, cancellationToken);
 		}
 
 		[SupportedOSPlatform("windows")]

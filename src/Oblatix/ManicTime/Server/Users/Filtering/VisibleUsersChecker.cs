@@ -42,8 +42,7 @@ namespace Oblatix.ManicTime.Server.Users.Filtering
 		/// </summary>
 		public async Task<ServerUser[]> GetAllUsersVisibleToCurrentUserAsync(CancellationToken cancellationToken = default)
 		{
-			var users = await this.GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
-			return users;
+			return await this.GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
 		}
 
 		/// <summary>

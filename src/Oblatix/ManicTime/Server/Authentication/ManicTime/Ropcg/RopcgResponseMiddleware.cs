@@ -39,7 +39,7 @@ public class RopcgResponseMiddleware
             Links = new[]
             {
                 V3Link.Create("manictime/token", uris.Token())
-            }.ToArray()
+            }
         };
 
         // MVC output formatters.
@@ -52,10 +52,7 @@ public class RopcgResponseMiddleware
                         context.Request.Headers[HeaderNames.ContentType].FirstOrDefault() ?? "";
         var mediaTypes = mediaType.Split(',').Select(a => a.Trim());
         var bestMediaType = formatter.SupportedMediaTypes.FirstOrDefault(a =>
-        {
-            var smt = a;
-            return mediaTypes.Any(c => c.Equals(smt, StringComparison.OrdinalIgnoreCase));
-        });
+            mediaTypes.Any(c => c.Equals(a, StringComparison.OrdinalIgnoreCase)));
         if (bestMediaType != null)
         {
             writeContext.ContentType = new StringSegment(bestMediaType);
