@@ -27,7 +27,7 @@ public class RopcgResponseMiddleware
         if (context.Response.Headers[HeaderNames.WWWAuthenticate] != "Bearer" ||
             context.Response is not
             {
-                StatusCode: 401,
+                StatusCode: StatusCodes.Status401Unauthorized,
                 HasStarted: false
             } response)
         {
