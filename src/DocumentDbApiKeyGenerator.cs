@@ -8,7 +8,7 @@ internal class DocumentDbApiKeyGenerator
     private readonly DocumentDatabase _documentDatabase;
 
     private string? _apiKey;
-    private bool _ok;
+    private bool _isComputed;
 
     private string _salt;
 
@@ -30,7 +30,7 @@ internal class DocumentDbApiKeyGenerator
     /// </summary>
     public async Task<string?> GetDailyKeyAsync()
     {
-        if (_ok)
+        if (_isComputed)
         {
             return _apiKey;
         }
@@ -54,20 +54,20 @@ internal class DocumentDbApiKeyGenerator
             _apiKey = CreateApiKey(days);
         }
 
-        _ok = true;
+        _isComputed = true;
 
         return _apiKey;
     }
 
-    private string CreateApiKey(byte[] a)
+    private string CreateApiKey(byte[] days)
     {
         using var hash = new HMACSHA256(System.Text.Encoding.UTF8.GetBytes(_salt));
         {
-            var hashValue = hash.ComputeHash(a);
+            var hashValue = hash.ComputeHash(days);
 
             // The key is "base64(day bytes).base64(HMAC-SHA256 of those bytes)", so a receiver can
             // recover the day and check the signature.
-            return Convert.ToBase64String(a) + "." + Convert.ToBase64String(hashValue);
+            return Convert.ToBase64String(days) + "." + Convert.ToBase64String(hashValue);
         }
     }
 }

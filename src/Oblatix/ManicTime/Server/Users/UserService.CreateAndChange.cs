@@ -98,11 +98,11 @@ namespace Oblatix.ManicTime.Server.Users
                 throw new System.ArgumentException("CreateUser arguments are invalid or missing.");
             }
 
-            var newPassword = TripleDesKeyring.EncryptString(usr.LockSecret);
+            var encryptedLockSecret = TripleDesKeyring.EncryptString(usr.LockSecret);
 
             var canAddNewUser = await HasAvailableUserSlotAsync(cancellationToken).ConfigureAwait(false);
 
-            var newUser = ServerUser.CreateNew("ManicTime", usr.UserKey, usr.Username, usr.DisplayName, lockSecret: newPassword);
+            var newUser = ServerUser.CreateNew("ManicTime", usr.UserKey, usr.Username, usr.DisplayName, lockSecret: encryptedLockSecret);
 
             //Archive user if license limit has been reached.
             if (!canAddNewUser)

@@ -48,8 +48,8 @@ public partial class UserService : IUserService
         var passwordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
         var token = TripleDesKeyring.EncryptString(manicTimeUser.Token);
         var cookieSecret = TripleDesKeyring.EncryptString(manicTimeUser.CookieSecret);
-        var resettedUser = userResult.ResetPasswordHard(passwordHash, token, cookieSecret);
-        return await _userDatabase.SaveAsync(resettedUser, cancellationToken).ConfigureAwait(false);
+        var resetUser = userResult.ResetPasswordHard(passwordHash, token, cookieSecret);
+        return await _userDatabase.SaveAsync(resetUser, cancellationToken).ConfigureAwait(false);
     }
     public async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken)
     {

@@ -20,12 +20,12 @@ public partial class UserService : IUserService
    /// </summary>
    public async Task RemoveAllUserReferences(ServerUser user, CancellationToken cancellationToken)
    {
-      using var settingsScope = Profiler.Task("UserService.RemoveAllUserReferences");
+      using var profiler = Profiler.Task("UserService.RemoveAllUserReferences");
 
       UserContext userContext = new UserContext(user, Shared.Security.AuthorizationToken.NotSet, SettingsScopes.User(user.UserId));
       // The timeline, role, leave, notification and tenant deletions run inside this user's
       // context scope. The steps after it run outside that scope.
-      using (var leaveScope = _userContextScopeFactory.Create(userContext))
+      using (var userContextScope = _userContextScopeFactory.Create(userContext))
       {
          await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
          await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken);

@@ -16,10 +16,10 @@ namespace Oblatix.ManicTime.Server.Users
 		[SupportedOSPlatform("windows")]
 		public WindowsUser Find(string username)
 		{
-			var nTAccount = new NTAccount(username.Contains('\\') || username.Contains('@') ? username : $"{SharedWindowsHelper.GetMachineNetBiosDomain()}\\{username}");
+			var ntAccount = new NTAccount(username.Contains('\\') || username.Contains('@') ? username : $"{SharedWindowsHelper.GetMachineNetBiosDomain()}\\{username}");
 			try
 			{
-				var securityIdentifier = (SecurityIdentifier)nTAccount.Translate(typeof(SecurityIdentifier));
+				var securityIdentifier = (SecurityIdentifier)ntAccount.Translate(typeof(SecurityIdentifier));
 				return FindByIdentityReference(securityIdentifier);
 			}
 			catch (SystemException)

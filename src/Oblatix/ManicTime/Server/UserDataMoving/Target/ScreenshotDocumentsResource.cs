@@ -15,11 +15,11 @@ namespace Oblatix.ManicTime.Server.UserDataMoving.Target
 		/// <summary>
 		/// Copies the values as given; the user and environment ids may be null.
 		/// </summary>
-		public static ScreenshotDocumentsResource Create(string? OpenIdConnectUserId, string? environmentId, DateTimeOffset screenshotTime, long sequence)
+		public static ScreenshotDocumentsResource Create(string? openIdConnectUserId, string? environmentId, DateTimeOffset screenshotTime, long sequence)
 		{
 			return new ScreenshotDocumentsResource
 			{
-				OpenIdConnectUserId = OpenIdConnectUserId,
+				OpenIdConnectUserId = openIdConnectUserId,
 				EnvironmentId = environmentId,
 				ScreenshotTime = screenshotTime,
 				Sequence = sequence,
